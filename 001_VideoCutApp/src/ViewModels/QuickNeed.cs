@@ -1,0 +1,14 @@
+namespace VideoCut.App.ViewModels;
+
+public enum QuickNeed
+{
+    /// <summary>
+    /// Listed first, so default(QuickNeed) and zero both mean Nothing.
+    /// </summary>
+    Nothing,
+    Video,
+    TwoShots,
+    Sound,
+    Speech,
+    Music,
+}
