@@ -569,14 +569,14 @@ public static class AgentTools
                 var reference = ClipById(project, Str(a, "reference_clip_id"));
                 // All measuring is awaited before the edit, so the edit callback stays synchronous
                 // and applies everything as one step.
-                var refStats = await ColorMatch.MeasureAsync(project, reference, content: true, ct: ct);
+                var refStats = await ColorMatch.MeasureAsync(project, reference, graded: true, ct: ct);
                 var results = new List<(Guid Id, ColorStats Stats)>();
                 foreach (var id in StrList(a, "clip_ids"))
                 {
                     var target = ClipById(project, id);
                     // The reference is never matched to itself.
                     if (target.Id == reference.Id) continue;
-                    results.Add((target.Id, await ColorMatch.MeasureAsync(project, target, content: false, ct: ct)));
+                    results.Add((target.Id, await ColorMatch.MeasureAsync(project, target, graded: false, ct: ct)));
                 }
                 var strength = Math.Clamp(Num(a, "strength") ?? 1, 0, 1);
                 host.Edit("Match colour", p =>
@@ -597,7 +597,7 @@ public static class AgentTools
                 foreach (var id in StrList(a, "clip_ids"))
                 {
                     var clip = ClipById(project, id);
-                    results.Add((clip.Id, await ColorMatch.MeasureAsync(project, clip, content: false, ct: ct)));
+                    results.Add((clip.Id, await ColorMatch.MeasureAsync(project, clip, graded: false, ct: ct)));
                 }
                 var strength = Math.Clamp(Num(a, "strength") ?? 1, 0, 1);
                 host.Edit("Auto colour", p =>
@@ -747,7 +747,7 @@ public static class AgentTools
                 var report = await VoiceMatch.MatchAsync(host,
                     original.MediaId ?? throw new AgentToolException("original_clip_id is not an audio clip."),
                     corrected.MediaId ?? throw new AgentToolException("corrected_clip_id is not an audio clip."),
-                    track: null, ct, originalClipId: original.Id, correctedClipId: corrected.Id);
+                    progress: null, ct, originalClipId: original.Id, correctedClipId: corrected.Id);
                 return Ok(report.Summary, new JsonObject
                 {
                     ["clip_id"] = ShortId(report.Clip.Id),
@@ -771,7 +771,7 @@ public static class AgentTools
                 };
                 var report = await Dubbing.DubAsync(host,
                     new DubOptions(Str(a, "language") ?? "English", Str(a, "voice"), original,
-                        captions: Bool(a, "captions") ?? true, clipIds: ids.Count > 0 ? ids : null), null, ct);
+                        Captions: Bool(a, "captions") ?? true, SourceClipIds: ids.Count > 0 ? ids : null), null, ct);
                 return Ok(report.Summary);
             });
 

@@ -13,17 +13,17 @@ public sealed record ModelInfo(
 /// 模型支持说明了解到的文生图规格（来自火山方舟）。
 public sealed record ImageSpec
 {
-    public string[] Sizes { get; init; } = { "1K", "2K" };
-    public string[] Formats { get; init; } = { "jpeg", "png" };
-    public int MaxInputImages { get; init; } = 10;
-    public int MaxPerRequest { get; init; } = 4;
-    public double? Price { get; init; }            // 单张图价
-    public double? LargePrice { get; init; }       // 大图价
-    public double? InputPrice { get; init; }       // 输入图单价（超免费量后的）
-    public double? LargeAbovePixels { get; init; } // 超过此像素量按大图价（官方"2K"以上）
-    public int FreeInputImages { get; init; }      // 每次请求的免费输入图数
-    public double? MinPixels { get; init; }        // 最小像素量
-    public double? MaxPixels { get; init; }        // 最大像素量（如 4096²）
+    public string[] Sizes { get; set; } = { "1K", "2K" };
+    public string[] Formats { get; set; } = { "jpeg", "png" };
+    public int MaxInputImages { get; set; } = 10;
+    public int MaxPerRequest { get; set; } = 4;
+    public double? Price { get; set; }            // 单张图价
+    public double? LargePrice { get; set; }       // 大图价
+    public double? InputPrice { get; set; }       // 输入图单价（超免费量后的）
+    public double? LargeAbovePixels { get; set; } // 超过此像素量按大图价（官方"2K"以上）
+    public int FreeInputImages { get; set; }      // 每次请求的免费输入图数
+    public double? MinPixels { get; set; }        // 最小像素量
+    public double? MaxPixels { get; set; }        // 最大像素量（如 4096²）
 
     /// A WxH resolution ("1344x896") or a K size ("2K").
     public static double PixelsOf(string size, string ratio)

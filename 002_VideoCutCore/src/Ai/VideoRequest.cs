@@ -15,6 +15,9 @@ public sealed record VideoRequest
     public string? LastFrame { get; init; }
     public bool Audio { get; init; } = true;
     public bool CameraFixed { get; init; }
+    /// <summary>
+    /// Let the model choose the length from the prompt (Seedance "auto"); Seconds is ignored when on.
+    /// </summary>
     public bool AutoLength { get; init; }
     public long? Seed { get; init; }
     public bool HighBitrate { get; init; }
@@ -22,6 +25,9 @@ public sealed record VideoRequest
     public IReadOnlyList<string> ReferenceImages { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> ReferenceVideos { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> ReferenceAudios { get; init; } = Array.Empty<string>();
+    /// <summary>
+    /// "" or "auto" (Seedance v2: generation, or editing when reference videos are given), "edit", or "extend".
+    /// </summary>
     public string? TaskType { get; init; }
     public bool Draft { get; init; }
     public string? DraftId { get; init; }

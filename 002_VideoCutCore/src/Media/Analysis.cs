@@ -103,7 +103,7 @@ public static class Analysis
         string path, double from, double length, CancellationToken ct = default)
     {
         var args = RangeInput(path, from, length);
-        args.AddRange(["-vn", "-af", "ebur128=framelog=quiet", "-f", "null", "-"]);
+        args.AddRange(["-vn", "-af", "ebur128=framelog=verbose", "-f", "null", "-"]);
         // The last match is used because the summary line comes after the per-frame figures.
         var m = Regex.Matches(await StderrOf(args, ct), @"I:\s*(-?[\d.]+|-inf)\s*LUFS").LastOrDefault();
         // An unparsable value, including -inf, or anything below -69 LUFS gives null.

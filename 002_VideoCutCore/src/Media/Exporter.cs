@@ -179,7 +179,7 @@ public static class Exporter
     /// </summary>
     public static List<(double Start, double End)> PlanChunks(Project p, int maxClips)
     {
-        var clips = p.AllClips().Select(x => x.c).ToList();
+        var clips = p.AllClips().Select(x => x.Clip).ToList();
         var total = p.Duration;
         // Few enough clips means one chunk spanning the whole timeline.
         if (clips.Count <= maxClips)
@@ -193,7 +193,7 @@ public static class Exporter
         var cuts = clips.SelectMany(c => new[] { c.Start, c.End }).Append(total)
             .Select(t => p.SnapToFrame(t)).Distinct()
             .Where(t => t > 0 && t <= total + 1e-9)
-            .Where(t => t >= total - 1e-9 || !windows.Any(w => t > w.Start + 1e-9 && t < w.End - 1e-9))
+            .Where(t => t >= total - 1e-9 || !windows.Any(w => t > w.Begin + 1e-9 && t < w.End - 1e-9))
             .OrderBy(t => t).ToList();
         // Clips that only touch a boundary do not count as active.
         int active(double a, double b) => clips.Count(c => c.Start < b - 1e-9 && c.End > a + 1e-9);
@@ -381,7 +381,7 @@ public static class Exporter
     /// </summary>
     public const string LoudnormFilter = "loudnorm=I=-14:TP=-1.5:LRA=11,aresample=48000";
 
-    private static readonly string[] AudioCodecArgs = ["-c:a", "aac", "-b:a", "192k", "-ar", "48000"];
+    private static readonly string[] AudioCodecArgs = ["-c:a", "aac", "-b:a", "192k", "-ar", "48000", "-ac", "2"];
 
     private static async Task RunWithProgressAsync(List<string> args, double duration, Action<double> report, CancellationToken ct)
     {

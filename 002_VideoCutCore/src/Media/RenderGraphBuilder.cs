@@ -27,13 +27,13 @@ public static class RenderGraphBuilder
     /// </summary>
     public static IEnumerable<(Track track, Clip clip)> VisualClipsBottomUp(Project p)
     {
-        foreach (var t in p.Tracks.Reverse().Where(t => t.IsVisual && !t.Hidden))
+        foreach (var t in p.Tracks.AsEnumerable().Reverse().Where(t => t.IsVisual && !t.Hidden))
             foreach (var c in t.Clips.OrderBy(c => c.Start))
                 yield return (t, c);
     }
 
     /// <summary>Timeline clips that contribute audio, in track order.</summary>
-    public static IEnumerable<(Track track, Clip clip, MediaAsset? asset)> AudibleClips(Project p)
+    public static IEnumerable<(Track Track, Clip Clip, MediaAsset? Asset)> AudibleClips(Project p)
     {
         // Only Muted is checked here, so hidden visual tracks still contribute audio; text tracks
         // never do.
@@ -67,7 +67,7 @@ public static class RenderGraphBuilder
         int n = 0;
         var videoInputs = new Dictionary<Guid, int>();
 
-        foreach (var track in p.Tracks.Reverse().Where(t => t.IsVisual && !t.Hidden))
+        foreach (var track in p.Tracks.AsEnumerable().Reverse().Where(t => t.IsVisual && !t.Hidden))
         {
             if (track.Kind == TrackKind.Text)
             {

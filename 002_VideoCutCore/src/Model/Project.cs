@@ -51,7 +51,7 @@ public sealed class Project {
     /// Tracks are searched in list order and the first match is returned. Returns null when no clip
     /// has the id.
     /// </summary>
-    public (Track track, Clip clip)? FindClip(Guid clipId) {
+    public (Track Track, Clip Clip)? FindClip(Guid clipId) {
         foreach (var t in Tracks) {
             foreach (var c in t.Clips) {
                 if (c.Id == clipId) return (t, c);
@@ -65,8 +65,8 @@ public sealed class Project {
     /// <summary>
     /// Lazy: changing Tracks or Clips while enumerating throws.
     /// </summary>
-    public IEnumerable<(Track track, Clip clip)> AllClips() =>
-        Tracks.SelectMany(t => t.Clips.Select(c => (track: t, clip: c)));
+    public IEnumerable<(Track Track, Clip Clip)> AllClips() =>
+        Tracks.SelectMany(t => t.Clips.Select(c => (Track: t, Clip: c)));
 
     /// <summary>Snap a time value to the frame grid (round(t*fps)/fps).</summary>
     public double SnapToFrame(double t) => Math.Round(t * Fps) / Fps;

@@ -2,22 +2,9 @@ using System;
 using System.Collections.Generic;
 using VideoCut.Core.Editing;
 using VideoCut.Core.Model;
-using VideoCut.Core.Render;
+using VideoCut.Core.Rendering;
 
 namespace VideoCut.Core.Speech;
-
-/// <summary>What to do with the source's own voice while lines are playing.</summary>
-public enum OriginalAudio
-{
-    /// <summary>The original plays unchanged.</summary>
-    Leave,
-
-    /// <summary>The original plays lowered.</summary>
-    Duck,
-
-    /// <summary>The original is silenced.</summary>
-    Mute,
-}
 
 /// <summary>
 /// What to dub the selected source words into.

@@ -5,4 +5,14 @@ namespace VideoCut.Core.Speech;
 /// over the captions it generated: keep playing under it, dropped to a low bed for the
 /// voice to sit on, or silenced.
 /// </summary>
-public enum OriginalAudio { Duck, Mute, Keep }
+public enum OriginalAudio
+{
+    /// <summary>The original plays lowered.</summary>
+    Duck,
+
+    /// <summary>The original is silenced.</summary>
+    Mute,
+
+    /// <summary>The original plays unchanged.</summary>
+    Keep,
+}

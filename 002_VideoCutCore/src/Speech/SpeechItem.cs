@@ -1,6 +1,6 @@
 using VideoCut.Core.Media;
 using VideoCut.Core.Model;
-using VideoCut.Core.Operations;
+using VideoCut.Core.Editing;
 
 namespace VideoCut.Core.Speech;
 

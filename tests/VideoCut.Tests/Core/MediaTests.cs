@@ -1,0 +1,99 @@
+using VideoCut.Core.Editing;
+using VideoCut.Core.Media;
+using VideoCut.Core.Model;
+
+namespace VideoCut.Tests.Core;
+
+public class MediaTests
+{
+    private static async Task<Project> TwoClipsAndTextAsync()
+    {
+        var p = new Project { Width = 640, Height = 360 };
+        var asset = await TestMedia.ProbeAsync(TestMedia.Video());
+        p.Media.Add(asset);
+        var first = TimelineOps.AddMediaClip(p, asset, 0);
+        TimelineOps.AddMediaClip(p, asset, first.End);
+        TimelineOps.AddTextClip(p, 0.5, "Hello", 2);
+        return p;
+    }
+
+    [Fact]
+    public async Task ProjectExportsToMp4WithSound()
+    {
+        var p = await TwoClipsAndTextAsync();
+        var outPath = Path.Combine(TestMedia.Dir, "export.mp4");
+
+        await Exporter.ExportAsync(p, new ExportOptions(outPath, 640, 360, ExportQuality.Draft));
+
+        var result = await MediaProbe.ProbeAsync(outPath);
+        Assert.Equal(MediaKind.Video, result.Kind);
+        Assert.Equal((640, 360), (result.Width, result.Height));
+        Assert.True(result.HasAudio);
+        Assert.Equal(6, result.Duration, 0);
+    }
+
+    [Theory]
+    [InlineData(ExportFormat.Mp3, ".mp3")]
+    [InlineData(ExportFormat.Wav, ".wav")]
+    public async Task AudioOnlyExportHasNoPicture(ExportFormat format, string ext)
+    {
+        var p = await TwoClipsAndTextAsync();
+        var outPath = Path.Combine(TestMedia.Dir, "export" + ext);
+
+        await Exporter.ExportAsync(p, new ExportOptions(outPath, 640, 360) { Format = format });
+
+        var result = await MediaProbe.ProbeAsync(outPath);
+        Assert.Equal(MediaKind.Audio, result.Kind);
+        Assert.Equal(6, result.Duration, 0);
+    }
+
+    [Fact]
+    public async Task LoudnessNormalisedExportKeepsAacSound()
+    {
+        var p = await TwoClipsAndTextAsync();
+        var outPath = Path.Combine(TestMedia.Dir, "loud.mp4");
+
+        await Exporter.ExportAsync(p, new ExportOptions(outPath, 320, 180, ExportQuality.Draft) { NormalizeLoudness = true });
+
+        Assert.True((await MediaProbe.ProbeAsync(outPath)).HasAudio);
+    }
+
+    [Fact]
+    public async Task ChunkedExportGivesOneFile()
+    {
+        var p = await TwoClipsAndTextAsync();
+        var outPath = Path.Combine(TestMedia.Dir, "chunked.mp4");
+        Assert.True(Exporter.PlanChunks(p, 1).Count > 1);
+
+        await Exporter.ExportAsync(p, new ExportOptions(outPath, 320, 180, ExportQuality.Draft) { MaxClipsPerPass = 1 });
+
+        var result = await MediaProbe.ProbeAsync(outPath);
+        Assert.True(result.HasAudio);
+        Assert.Equal(6, result.Duration, 0);
+    }
+
+    [Fact]
+    public async Task AnalysisFindsSilenceScenesAndLoudness()
+    {
+        var path = TestMedia.Video();
+
+        var silence = Assert.Single(await Analysis.DetectSilencesAsync(path, 0, 3));
+        Assert.Equal(2, silence.Start, 1);
+        var scene = Assert.Single(await Analysis.DetectScenesAsync(path, 0, 3));
+        Assert.Equal(2, scene, 1);
+        var lufs = await Analysis.MeasureLoudnessAsync(path, 0, 2);
+        Assert.InRange(lufs!.Value, -30, -10);
+    }
+
+    [Fact]
+    public async Task StillFrameIsRenderedToPng()
+    {
+        var p = await TwoClipsAndTextAsync();
+        var png = Path.Combine(TestMedia.Dir, "frame.png");
+
+        await Exporter.ExportFrameAsync(p, 1, png, 320, 180);
+
+        var result = await MediaProbe.ProbeAsync(png);
+        Assert.Equal((MediaKind.Image, 320, 180), (result.Kind, result.Width, result.Height));
+    }
+}
