@@ -1,9 +1,51 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using VideoCut.App.Services;
+using VideoCut.Core;
+using VideoCut.Core.Model;
 using VideoCut.Core.Speech;
 
 namespace VideoCut.App.ViewModels;
+
+/// <summary>
+/// The window shows one page at a time: the projects page, or the editor on one project.
+/// </summary>
+public partial class MainWindowViewModel : ObservableObject
+{
+    private readonly AppServices _services;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Title))]
+    private ObservableObject _currentPage;
+
+    public string Title => CurrentPage is EditorViewModel editor ? $"{editor.ProjectName} – {AppInfo.Name}" : AppInfo.Name;
+
+    public MainWindowViewModel(AppServices services)
+    {
+        _services = services;
+        _currentPage = new ProjectsViewModel(services.Store, Open);
+    }
+
+    private void Open(Project project)
+    {
+        var editor = new EditorViewModel(_services, project, CloseEditor);
+        editor.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(EditorViewModel.ProjectName)) OnPropertyChanged(nameof(Title));
+        };
+        CurrentPage = editor;
+    }
+
+    /// <summary>The editor's Back: it has saved already; the projects page lists it with its new thumbnail.</summary>
+    private void CloseEditor()
+    {
+        (CurrentPage as EditorViewModel)?.Dispose();
+        CurrentPage = new ProjectsViewModel(_services.Store, Open);
+    }
+
+    /// <summary>The window is closing: the open project is saved.</summary>
+    public void OnClosing() => (CurrentPage as EditorViewModel)?.Dispose();
+}
 
 /// <summary>One generated scene, shown in the storyboard list.</summary>
 public partial class SceneItem : ObservableObject
