@@ -245,7 +245,7 @@ public sealed class PreviewControl : Control
             clip.Scale = Math.Clamp(_startScale * Distance(pt, _scaleCenter) / _startDist, 0.05, 10);
         }
 
-        _editor.NotifyChanged(structural: true);
+        _editor.NotifyChanged(light: true);
         _editor.SelectedClip?.Refresh();            // update the inspector's fields live
         _editor.RefreshPreviewLive();
     }

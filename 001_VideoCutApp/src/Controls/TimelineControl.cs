@@ -5,8 +5,10 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using VideoCut.App.ViewModels;
 using VideoCut.Core.Editing;
@@ -654,7 +656,7 @@ public sealed partial class TimelineControl : Control
         bool extend = (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Shift | KeyModifiers.Meta)) != 0;
         if (extend)
         {
-            _editor.Select(clip.Id, extend: true);
+            _editor.Select(clip.Id, additive: true);
             return;                       // no drag, so multi-select can be built up without moving
         }
 

@@ -470,7 +470,7 @@ public partial class AiPanelViewModel : ObservableObject, IDisposable
         var count = 0;
         _editor.Edit("Add captions", p =>
         {
-            var track = TimelineOps.AddTrack(p, TrackKind.Captions);
+            var track = TimelineOps.AddTrack(p, TrackKind.Text);
             track.Name = "Captions";
             foreach (var segment in _transcript.Segments)
             {
@@ -488,7 +488,7 @@ public partial class AiPanelViewModel : ObservableObject, IDisposable
                         Text = text,
                         Start = ts,
                         Duration = Math.Max(te - ts, 0.3),
-                        FontSize = Math.Round(p.Height / 20),
+                        FontSize = Math.Round(p.Height / 20.0),
                         Bold = true,
                         Y = p.Height * 0.36,
                         Background = "#B0000000",

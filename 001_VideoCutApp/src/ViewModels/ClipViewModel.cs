@@ -146,8 +146,8 @@ public sealed class ClipViewModel : ObservableObject
 
     public int TransitionIndex
     {
-        get => (int)(Clip?.Transition ?? TransitionKind.Cut);
-        // The index is cast straight to TransitionKind. Index 0 is Cut, which HasTransition treats
+        get => (int)(Clip?.Transition ?? TransitionKind.None);
+        // The index is cast straight to TransitionKind. Index 0 is None (a cut), which HasTransition treats
         // as no transition.
         set => Set("transition", c => c.Transition = (TransitionKind)Math.Clamp(value, 0, TransitionNames.Length - 1));
     }

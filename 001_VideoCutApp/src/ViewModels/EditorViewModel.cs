@@ -422,7 +422,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
                 // The thumbnail is grabbed at min(1 s, duration/3): 0.667 s for a 2 s clip, 1 s
                 // for anything 3 s or longer.
                 var at = asset.Kind == MediaKind.Video ? Math.Min(1.0, asset.Duration / 3) : 0;
-                var jpeg = await FrameDecoder.ThumbnailJpegAsync(asset.Path, at);
+                var jpeg = await FrameDecoder.ThumbnailJpegAsync(asset.Path, at, 320);
                 Dispatcher.UIThread.Post(() =>
                 {
                     var bmp = new Bitmap(new MemoryStream(jpeg));
@@ -453,7 +453,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         // recording edits.
         _syncingSettings = true;
         ProjectName = Project.Name;
-        var ai = Array.FindIndex(AspectPresets.All, a => a.Width == Project.Width && a.Height == Project.Height);
+        var ai = Array.FindIndex(AspectPresets.All, a => a.W == Project.Width && a.H == Project.Height);
         // A size that matches no preset shows as "Custom", the last entry.
         AspectIndex = ai >= 0 ? ai : AspectNames.Length - 1;
         // An unknown frame rate displays as the first option. Because of the guard, this does not
@@ -899,12 +899,12 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         var targets = SelectedVisualClips().Where(c => c.Id != refId).ToList();
         if (targets.Count == 0) { Status = "Select the shots to match (Ctrl+click to pick several)."; return; }
 
-        var refStats = await ColorMatch.MeasureAsync(Project, rf.Clip, sceneLinear: true);
+        var refStats = await ColorMatch.MeasureAsync(Project, rf.Clip, graded: true);
         var results = new List<(Guid id, ColorStats stats)>();
         foreach (var clip in targets)
         {
             Status = $"Measuring {clip.Name}…";
-            results.Add((clip.Id, await ColorMatch.MeasureAsync(Project, clip, sceneLinear: false)));
+            results.Add((clip.Id, await ColorMatch.MeasureAsync(Project, clip, graded: false)));
         }
         Edit("Match colour", p =>
         {
@@ -921,7 +921,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         if (targets.Count == 0) { Status = "Select video or image clips first."; return; }
         var results = new List<(Guid id, ColorStats stats)>();
         foreach (var clip in targets)
-            results.Add((clip.Id, await ColorMatch.MeasureAsync(Project, clip, sceneLinear: false)));
+            results.Add((clip.Id, await ColorMatch.MeasureAsync(Project, clip, graded: false)));
         Edit("Auto colour", p =>
         {
             foreach (var (id, stats) in results)

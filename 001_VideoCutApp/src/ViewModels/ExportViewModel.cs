@@ -55,7 +55,7 @@ public partial class ExportViewModel : ObservableObject
     [ObservableProperty] private string _status = "";
     [ObservableProperty] private bool _isError;
 
-    public static string[] ResolutionNames { get; } = Exporter.ResolutionPresets.Select(r => r.Name).ToArray();
+    public static string[] ResolutionNames { get; } = Exporter.ResolutionPresets.Select(r => r.Label).ToArray();
     public static string[] QualityNames { get; } = { "Draft (fast, small)", "Standard", "High (slow, large)" };
     public static string[] FormatNames { get; } = { "MP4 video (H.264 + AAC)", "MP3 audio", "WAV audio" };
 

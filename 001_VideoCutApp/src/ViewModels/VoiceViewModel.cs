@@ -210,7 +210,7 @@ public partial class VoiceViewModel : AiToolViewModel
             .FirstOrDefault(c => c != null && c.MediaId == MatchOriginal.Asset.Id)?.Id;
         var report = await VoiceMatch.MatchAsync(Host, MatchOriginal.Asset.Id, MatchCorrected.Asset.Id,
             new Progress<string>(s => WorkingText = s), ct,
-            voiceoverClip: voiceover);
+            originalClipId: voiceover);
         _editor.Select(report.Clip.Id, false);
         Info(report.Summary + " Undo with Ctrl+Z.");
     });
@@ -251,8 +251,8 @@ public partial class VoiceViewModel : AiToolViewModel
         // The indices follow the order of OriginalModes. Any unknown index ducks the original.
         var original = OriginalModeIndex switch { 1 => OriginalAudio.Mute, 2 => OriginalAudio.Keep, _ => OriginalAudio.Duck };
         var options = new DubOptions(DubLanguage, voice.Id, original,
-            WithCaptions: DubCaptions, CaptionSpeedLimit: 1.35,
-            SourceClips: selected.Count > 0 ? selected : null);
+            Captions: DubCaptions, MaxSpeedUp: 1.35,
+            SourceClipIds: selected.Count > 0 ? selected : null);
         var report = await Dubbing.DubAsync(Host, options, new Progress<string>(s => WorkingText = s), ct);
         Info(report.Summary + " Undo with Ctrl+Z.");
     });

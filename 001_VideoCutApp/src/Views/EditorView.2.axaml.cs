@@ -94,7 +94,7 @@ public partial class EditorView
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                            [!TextBlock.TextProperty] = new Binding("Info"),
                             Classes = { "muted" },
                             FontSize = 11,
                         },

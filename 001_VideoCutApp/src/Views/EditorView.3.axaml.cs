@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -18,15 +16,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using RectangleF = VideoCut.Core.ProjectRectangle;
 using CommunityToolkit.Mvvm.Input;
-using VideoCut.App.Chat;
-using VideoCut.App.CapCut;
 using VideoCut.App.ViewModels;
 using VideoCut.Core.Rendering;
-using VideoCut.Core.Services;
-using VideoCut.Core.Models;
-using VideoCut.Core.Voice;
 
 namespace VideoCut.App.Views;
 
@@ -36,7 +28,6 @@ public partial class EditorView : UserControl
     /// Null when the DataContext is not an EditorViewModel, so handlers check it before use.
     /// </summary>
     private EditorViewModel? ViewModel => DataContext as EditorViewModel;
-    private AppViewModel? AppViewModel => AppViewModel.Current;
 
     /// <summary>
     /// The template is static, but each call to the lambda builds a new control, so item views
@@ -85,11 +76,11 @@ public partial class EditorView : UserControl
 
         var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var name = new TextBlock();
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Label"));
         name.FontSize = 12;
         info.Children.Add(name);
         var detail = new TextBlock();
-        detail.Bind(TextBlock.TextProperty, new Binding("Model.Description"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Voice.LanguageName"));
         detail.Classes.Add("muted");
         detail.FontSize = 10.5;
         info.Children.Add(detail);
@@ -103,18 +94,18 @@ public partial class EditorView : UserControl
         ready.Foreground = new ImmutableSolidColorBrush(0xFF22C55E);
         ready.FontSize = 12;
         ready.VerticalAlignment = VerticalAlignment.Center;
-        ready.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+        ready.Bind(Visual.IsVisibleProperty, new Binding("Installed"));
         grid.Children.Add(ready);
 
         var download = new Button();
         Grid.SetColumn(download, 1);
         download.Classes.Add("tool");
-        // SizeText fills the placeholder, so "120 MB" shows as "Download 120 MB".
-        download.Bind(ContentControl.ContentProperty, new Binding("SizeText") { StringFormat = "Download {0}" });
+        // Size fills the placeholder, so "120 MB" shows as "Download 120 MB".
+        download.Bind(ContentControl.ContentProperty, new Binding("Size") { StringFormat = "Download {0}" });
         download.Bind(Visual.IsVisibleProperty, new Binding("CanDownload"));
         // The row's DataContext is the model item, so the command is looked up on the nearest
         // ItemsControl ancestor's DataContext instead.
-        download.Bind(Button.CommandProperty, new Binding("DataContext.DownloadVoiceModelCommand")
+        download.Bind(Button.CommandProperty, new Binding("DataContext.DownloadVoiceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });
@@ -126,110 +117,11 @@ public partial class EditorView : UserControl
         return grid;
     }
 
-    private void WindowChat_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not EditorViewModel vm)
-            return;
-
-        var graph = vm.WindowChat.Graph;
-        var instruction = ReadTextBox(WindowChatInstructionTextBox);
-        WindowChatSidebar.IsVisible = true;
-        // The context summary is shown first, so even an empty instruction opens the sidebar with
-        // context. Stale commands are cleared.
-        WindowChatReplyBox.Text = WindowChatPlanner.ContextSummary(graph);
-        WindowChatCommandsBox.Text = "";
-
-        // A blank instruction stops here without planning, saving or refreshing.
-        if (string.IsNullOrWhiteSpace(instruction))
-        {
-            vm.SetStatus("Ready");
-            return;
-        }
-
-        var ok = WindowChatPlanner.TryPlan(graph, instruction, out var plan, out var error);
-        // Reply and command summary are shown before the result check, so a failed plan still
-        // shows its explanation.
-        WindowChatReplyBox.Text = plan.Reply;
-        WindowChatCommandsBox.Text = plan.CommandSummary;
-        if (!ok)
-        {
-            vm.SetStatus(error);
-            return;
-        }
-
-        // The graph is handed back to the view model only after a successful plan. It is then
-        // written to the text boxes and saved, and the timeline rows are refreshed last.
-        vm.ReplaceWindowChatGraph(graph);
-        ApplyWindowChatPlanToTextBoxes(plan);
-        vm.SaveCommand.Execute(null);
-        RefreshFlatTimelineRows(vm, ViewModel?.Asset);
-        var subtitleCount = plan.SubtitleOperations.Count(operation => operation.Kind == WindowChatSubtitleOperationKind.Upsert);
-        var deletedCount = plan.SubtitleOperations.Count(operation => operation.Kind == WindowChatSubtitleOperationKind.Delete);
-        var effectCount = plan.EffectOperations.Count(operation => operation.Kind == WindowChatEffectOperationKind.Upsert);
-        var deletedEffectCount = plan.EffectOperations.Count(operation => operation.Kind == WindowChatEffectOperationKind.Delete);
-        var voiceCount = plan.VoiceOperations.Count(operation => operation.Kind == WindowChatVoiceOperationKind.Upsert);
-        var deletedVoiceCount = plan.VoiceOperations.Count(operation => operation.Kind == WindowChatVoiceOperationKind.Delete);
-        // Status priority runs voice delete, effect delete, subtitle delete, voice insert, effect
-        // insert, subtitle insert. A plan with two subtitle inserts and one effect delete reports
-        // the effect deletion. Only the first matching operation's text is previewed. With none of
-        // these, the count is the total of all five operation lists.
-        vm.SetStatus(deletedVoiceCount > 0
-            ? $"Window chat deleted voice operation: {InstructionPreview(plan.VoiceOperations.First(operation => operation.Kind == WindowChatVoiceOperationKind.Delete).Text)}."
-            : deletedEffectCount > 0
-                ? $"Window chat deleted effect: {InstructionPreview(plan.EffectOperations.First(operation => operation.Kind == WindowChatEffectOperationKind.Delete).Text)}."
-                : deletedCount > 0
-                    ? $"Window chat deleted subtitle: {InstructionPreview(plan.SubtitleOperations.First(operation => operation.Kind == WindowChatSubtitleOperationKind.Delete).Text)}."
-                    : voiceCount > 0
-                        ? $"Window chat inserted voice: {InstructionPreview(plan.VoiceOperations.First(operation => operation.Kind == WindowChatVoiceOperationKind.Upsert).Text)}."
-                        : effectCount > 0
-                            ? $"Window chat applied effect: {InstructionPreview(plan.EffectOperations.First(operation => operation.Kind == WindowChatEffectOperationKind.Upsert).Text)}."
-                            : subtitleCount > 0
-                                ? $"Window chat inserted subtitle: {InstructionPreview(plan.SubtitleOperations.First(operation => operation.Kind == WindowChatSubtitleOperationKind.Upsert).Text)}."
-                                : $"Window chat planned {plan.Actions.Count + plan.LyricOperations.Count + plan.EffectOperations.Count + plan.VoiceOperations.Count + plan.SubtitleOperations.Count} operations.");
-    }
-
-    private async void CopyWindowChatCommands_Click(object? sender, RoutedEventArgs e)
-    {
-        var text = WindowChatCommandsBox.Text;
-        // Nothing is copied when the box is blank or no clipboard is available.
-        if (!string.IsNullOrWhiteSpace(text) && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
-            await clipboard.SetTextAsync(text);
-    }
-
-    /// <summary>
-    /// The caller cannot observe an exception escaping an async void handler, so any failure
-    /// becomes a status message.
-    /// </summary>
-    private async void GenerateCurrentLyricSubtitles_Click(object? sender, RoutedEventArgs e)
-    {
-        try
-        {
-            await GenerateCurrentLyricSubtitlesAsync();
-        }
-        catch (Exception ex)
-        {
-            AppViewModel?.SetStatus($"Current Lyric subtitle failed: {ex.Message}");
-        }
-    }
-
-    private void WindowChatUndo_Click(object? sender, RoutedEventArgs e) => UndoWindowChat_Click(sender, e);
-
     private void SaveWindowChat_Click(object? sender, RoutedEventArgs e)
-    {
-        ViewModel?.SaveCommand.Execute(null);
-        AppViewModel?.SetStatus("Saved.");
-    }
-
-    private void WindowChatRedo_Click(object? sender, RoutedEventArgs e)
     {
         if (ViewModel is not { } vm)
             return;
-        // Redo restores the snapshot and refreshes the rows before saving. Chat edits run in the
-        // other order: they save first and refresh last.
-        vm.RedoWindowChatSnapshot();
-        WindowChatSidebar.IsVisible = true;
-        RefreshFlatTimelineRows(vm, vm.Asset);
-        vm.SaveCommand.Execute(null);
-        vm.SetStatus("Redo applied.");
+        vm.Save();
+        vm.Status = "Saved.";
     }
 }

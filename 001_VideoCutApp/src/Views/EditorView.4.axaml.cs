@@ -11,11 +11,6 @@ namespace VideoCut.App.Views;
 
 public partial class EditorView : UserControl
 {
-    public EditorView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildQuickActionGroup()
     {
         var panel = new StackPanel
@@ -32,7 +27,7 @@ public partial class EditorView : UserControl
         };
         // Relative path bindings resolve against the group's inherited DataContext, here and
         // below.
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         panel.Children.Add(title);
 
         // The template ignores its arguments; each built control receives its action as

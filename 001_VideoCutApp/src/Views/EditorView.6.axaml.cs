@@ -94,12 +94,12 @@ public partial class EditorView : UserControl
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap
             };
-            // Items must expose Step (with Name and Detail) and Message.
-            title.Bind(TextBlock.TextProperty, new Binding("Step.Name"));
+            // Items are clip ideas: Idea (with Title and Reason) and TimeText.
+            title.Bind(TextBlock.TextProperty, new Binding("Idea.Title"));
             stack.Children.Add(title);
 
             var message = new TextBlock { FontSize = 11 };
-            message.Bind(TextBlock.TextProperty, new Binding("Message"));
+            message.Bind(TextBlock.TextProperty, new Binding("TimeText"));
             message.Classes.Add("muted");
             stack.Children.Add(message);
 
@@ -108,7 +108,7 @@ public partial class EditorView : UserControl
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap
             };
-            detail.Bind(TextBlock.TextProperty, new Binding("Step.Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Idea.Reason"));
             stack.Children.Add(detail);
 
             var actions = new StackPanel
@@ -120,15 +120,15 @@ public partial class EditorView : UserControl
 
             var preview = new Button { Content = "Preview" };
             preview.Classes.Add("tool");
-            preview.Bind(Button.CommandProperty, AncestorCommand("PreviewAsync"));
-            // The command parameter is the step item itself, so the command knows which step was
+            preview.Bind(Button.CommandProperty, AncestorCommand("PreviewClipCommand"));
+            // The command parameter is the idea itself, so the command knows which one was
             // clicked.
             preview.Bind(Button.CommandParameterProperty, new Binding());
             actions.Children.Add(preview);
 
             var vertical = new Button { Content = "Make vertical short" };
             vertical.Classes.Add("tool");
-            vertical.Bind(Button.CommandProperty, AncestorCommand("BuildSocialPackageAsync"));
+            vertical.Bind(Button.CommandProperty, AncestorCommand("MakeShortCommand"));
             vertical.Bind(Button.CommandParameterProperty, new Binding());
             actions.Children.Add(vertical);
 
@@ -157,7 +157,7 @@ public partial class EditorView : UserControl
             var copy = new Button { Content = "Copy" };
             Grid.SetColumn(copy, 1);
             copy.Classes.Add("tool");
-            copy.Bind(Button.CommandProperty, AncestorCommand("CopyLogTail"));
+            copy.Bind(Button.CommandProperty, AncestorCommand("CopyTitleCommand"));
             copy.Bind(Button.CommandParameterProperty, new Binding());
             grid.Children.Add(copy);
 

@@ -15,11 +15,6 @@ namespace VideoCut.App.Views;
 
 public partial class EditorView : UserControl
 {
-    public EditorView()
-    {
-        InitializeComponent();
-    }
-
     private Control BuildChatMessage()
     {
         // A Panel stacks its children in the same space. Only one bubble shows, because IsUser and
@@ -59,11 +54,11 @@ public partial class EditorView : UserControl
             ItemTemplate = new FuncDataTemplate<AgentStepItem>((_, _) => BuildAgentStep()),
         };
         steps.Bind(ItemsControl.ItemsSourceProperty, new Binding("Steps"));
-        steps.Bind(IsVisibleProperty, new Binding("HasSteps"));
+        steps.Bind(IsVisibleProperty, new Binding("IsAgentRun"));
         body.Children.Add(steps);
 
         var progress = new ProgressBar { IsIndeterminate = true };
-        progress.Bind(IsVisibleProperty, new Binding("IsWorking"));
+        progress.Bind(IsVisibleProperty, new Binding("IsRunning"));
         body.Children.Add(progress);
 
         var answer = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5 };
@@ -75,12 +70,12 @@ public partial class EditorView : UserControl
 
         var detail = new TextBlock { FontSize = 10.5, TextWrapping = TextWrapping.Wrap };
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-        detail.Bind(IsVisibleProperty, new Binding("Detail") { Converter = StringConverters.IsNotNullOrEmpty });
+        detail.Bind(TextBlock.TextProperty, new Binding("Footer"));
+        detail.Bind(IsVisibleProperty, new Binding("Footer") { Converter = StringConverters.IsNotNullOrEmpty });
         body.Children.Add(detail);
 
         var actionsPanel = new StackPanel { Spacing = 4 };
-        actionsPanel.Bind(IsVisibleProperty, new Binding("HasActions"));
+        actionsPanel.Bind(IsVisibleProperty, new Binding("HasPlan"));
         body.Children.Add(actionsPanel);
 
         var actions = new ItemsControl
@@ -96,15 +91,15 @@ public partial class EditorView : UserControl
             Spacing = 6,
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        // The buttons only show while ActionsPending is set. The summary below stays in place to
+        // The buttons only show while CanApply is set. The summary below stays in place to
         // show the outcome.
-        buttons.Bind(IsVisibleProperty, new Binding("ActionsPending"));
+        buttons.Bind(IsVisibleProperty, new Binding("CanApply"));
         actionsPanel.Children.Add(buttons);
 
         var discard = new Button { Content = "Discard" };
         // The command sits on the enclosing UserControl's view model rather than on the message,
         // so the binding climbs to that ancestor. The message itself comes in as the parameter.
-        discard.Bind(Button.CommandProperty, new Binding("DataContext.Assistant.DiscardActionsCommand")
+        discard.Bind(Button.CommandProperty, new Binding("DataContext.Copilot.DiscardPlanCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         });
@@ -115,7 +110,7 @@ public partial class EditorView : UserControl
 
         var apply = new Button { Content = "Apply" };
         apply.Classes.Add("primary");
-        apply.Bind(Button.CommandProperty, new Binding("DataContext.Assistant.ApplyActionsCommand")
+        apply.Bind(Button.CommandProperty, new Binding("DataContext.Copilot.ApplyPlanCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         });
@@ -128,7 +123,7 @@ public partial class EditorView : UserControl
             Foreground = new ImmutableSolidColorBrush(0xFFA7F3D0),
             TextWrapping = TextWrapping.Wrap,
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("ActionsSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("PlanState"));
         actionsPanel.Children.Add(summary);
 
         return root;

@@ -11,6 +11,9 @@ namespace VideoCut.App.Views;
 
 public partial class EditorView : UserControl
 {
+    /// <summary>One agent step in a chat reply: a status dot, the tool, its arguments and its result.</summary>
+    private Control BuildAgentStep() => (Control)XamlClosure_3.Build_17(null!);
+
     private partial class XamlClosure_3
     {
         public static object Build_17(IServiceProvider serviceProvider)
@@ -30,29 +33,29 @@ public partial class EditorView : UserControl
             // Top alignment keeps the dot beside the first line when the source text wraps.
             statusPanel.VerticalAlignment = VerticalAlignment.Top;
             statusPanel.Margin = new Thickness(0, 5, 0, 0);
-            // Dots are only drawn for rows with lines; placeholder rows show no status.
-            statusPanel.Bind(Visual.IsVisibleProperty, new Binding("HasNoLines") { Converter = BoolConverters.Not });
+            // Dots are only drawn for tool steps; notes show no status.
+            statusPanel.Bind(Visual.IsVisibleProperty, new Binding("IsNote") { Converter = BoolConverters.Not });
             grid.Children.Add(statusPanel);
 
             var pendingDot = new Ellipse();
             pendingDot.Width = 7;
             pendingDot.Height = 7;
             pendingDot.Fill = Brush.Parse("#FFFBBF24");
-            pendingDot.Bind(Visual.IsVisibleProperty, new Binding("IsProcessing"));
+            pendingDot.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
             statusPanel.Children.Add(pendingDot);
 
             var successDot = new Ellipse();
             successDot.Width = 7;
             successDot.Height = 7;
             successDot.Fill = Brush.Parse("#FF22C55E");
-            successDot.Bind(Visual.IsVisibleProperty, new Binding("HasString"));
+            successDot.Bind(Visual.IsVisibleProperty, new Binding("IsOk"));
             statusPanel.Children.Add(successDot);
 
             var errorDot = new Ellipse();
             errorDot.Width = 7;
             errorDot.Height = 7;
             errorDot.Fill = Brush.Parse("#FFF87171");
-            errorDot.Bind(Visual.IsVisibleProperty, new Binding("HasWords"));
+            errorDot.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
             statusPanel.Children.Add(errorDot);
 
             var textPanel = new StackPanel();
@@ -60,49 +63,49 @@ public partial class EditorView : UserControl
             grid.Children.Add(textPanel);
 
             var sourceText = new TextBlock();
-            sourceText.Bind(TextBlock.TextProperty, new Binding("ActiveSourceText"));
+            sourceText.Bind(TextBlock.TextProperty, new Binding("Title"));
             sourceText.FontSize = 11.5;
             sourceText.TextWrapping = TextWrapping.Wrap;
             sourceText.FontWeight = FontWeight.SemiBold;
-            sourceText.Bind(Visual.IsVisibleProperty, new Binding("HasNoLines") { Converter = BoolConverters.Not });
+            sourceText.Bind(Visual.IsVisibleProperty, new Binding("IsNote") { Converter = BoolConverters.Not });
             textPanel.Children.Add(sourceText);
 
             var emptySourceText = new TextBlock();
-            emptySourceText.Bind(TextBlock.TextProperty, new Binding("ActiveSourceText"));
+            emptySourceText.Bind(TextBlock.TextProperty, new Binding("Title"));
             emptySourceText.FontSize = 11.5;
             emptySourceText.TextWrapping = TextWrapping.Wrap;
             emptySourceText.FontStyle = FontStyle.Italic;
             emptySourceText.Classes.Add("muted");
             // Binds the same text as sourceText. Exactly one of the two is visible, chosen by
-            // HasNoLines.
-            emptySourceText.Bind(Visual.IsVisibleProperty, new Binding("HasNoLines"));
+            // IsNote.
+            emptySourceText.Bind(Visual.IsVisibleProperty, new Binding("IsNote"));
             textPanel.Children.Add(emptySourceText);
 
             var captionText = new TextBlock();
-            captionText.Bind(TextBlock.TextProperty, new Binding("TranscriptCaptionText"));
+            captionText.Bind(TextBlock.TextProperty, new Binding("Detail"));
             captionText.FontSize = 10.5;
             captionText.Classes.Add("muted");
             captionText.TextTrimming = TextTrimming.CharacterEllipsis;
             // Hidden when null or empty, so an absent caption takes no height in the stack.
-            captionText.Bind(Visual.IsVisibleProperty, new Binding("TranscriptCaptionText") { Converter = StringConverters.IsNotNullOrEmpty });
+            captionText.Bind(Visual.IsVisibleProperty, new Binding("Detail") { Converter = StringConverters.IsNotNullOrEmpty });
             textPanel.Children.Add(captionText);
 
             var successText = new TextBlock();
-            successText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+            successText.Bind(TextBlock.TextProperty, new Binding("Result"));
             successText.FontSize = 10.5;
             successText.TextWrapping = TextWrapping.Wrap;
             successText.Foreground = Brush.Parse("#FFA7F3D0");
             // Uses the same flag as the green dot, so the message colour and the dot always agree.
-            successText.Bind(Visual.IsVisibleProperty, new Binding("HasString"));
+            successText.Bind(Visual.IsVisibleProperty, new Binding("IsOk"));
             textPanel.Children.Add(successText);
 
             var errorText = new TextBlock();
-            errorText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("Result"));
             errorText.FontSize = 10.5;
             errorText.TextWrapping = TextWrapping.Wrap;
             errorText.Foreground = Brush.Parse("#FFFCA5A5");
-            // Uses the same flag as the red dot; both also rely on StatusMessage.
-            errorText.Bind(Visual.IsVisibleProperty, new Binding("HasWords"));
+            // Uses the same flag as the red dot; both also rely on Result.
+            errorText.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
             textPanel.Children.Add(errorText);
 
             return grid;

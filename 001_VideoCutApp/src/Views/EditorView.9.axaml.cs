@@ -34,12 +34,12 @@ public partial class EditorView : UserControl
         };
 
         var done = new TextBlock { Text = "•", Foreground = DoneBrush };
-        // Exactly one of the two glyphs is visible; "!IsDone" negates the same flag.
-        done.Bind(Visual.IsVisibleProperty, new Binding("IsDone"));
+        // Exactly one of the two glyphs is visible; "!Supported" negates the same flag.
+        done.Bind(Visual.IsVisibleProperty, new Binding("Supported"));
         panel.Children.Add(done);
 
         var pending = new TextBlock { Text = "–", Foreground = PendingBrush };
-        pending.Bind(Visual.IsVisibleProperty, new Binding("!IsDone"));
+        pending.Bind(Visual.IsVisibleProperty, new Binding("!Supported"));
         panel.Children.Add(pending);
 
         // A horizontal StackPanel measures children with unlimited width, so without MaxWidth the
@@ -56,6 +56,9 @@ public partial class EditorView : UserControl
         return panel;
     });
 
+    /// <summary>One proposed action of a review-first plan.</summary>
+    private Control BuildAiAction() => (Control)CreateStatusItemTemplate().Build(null)!;
+
     /// <summary>Marker row: time button (seek), label box, delete button.</summary>
     private IDataTemplate CreateMarkerItemTemplate() => new FuncDataTemplate<object>((item, scope) =>
     {
@@ -71,8 +74,8 @@ public partial class EditorView : UserControl
             Padding = new Thickness(4, 2, 4, 2)
         };
         seek.Classes.Add("tool");
-        seek.Bind(ContentControl.ContentProperty, new Binding("TimeLabel"));
-        seek.Bind(Button.CommandProperty, ViewModelBinding("SeekToMarkerCommand"));
+        seek.Bind(ContentControl.ContentProperty, new Binding("TimeText"));
+        seek.Bind(Button.CommandProperty, ViewModelBinding("GoToMarkerCommand"));
         // An empty Binding passes the row's marker item itself as the command parameter.
         seek.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(seek);
@@ -101,7 +104,7 @@ public partial class EditorView : UserControl
         delete.Bind(Button.CommandParameterProperty, new Binding());
         var icon = new PathIcon { Width = 11, Height = 11 };
         // If the resource is missing, the button keeps working with an empty icon.
-        if (this.TryFindResource("IconTrash", out var trash))
+        if (this.TryFindResource("IconDelete", out var trash))
             icon.Data = trash as Geometry;
         delete.Content = icon;
         grid.Children.Add(delete);
