@@ -392,7 +392,7 @@ public partial class CopilotViewModel : AiToolViewModel
         // The source: a caption track with real text (caption tracks hold one clip per line, so
         // translation keeps the timing too).
         var source = _editor.Project.Tracks
-            .Where(t => t.Kind == TrackKind.Caption && t.Clips.Any(c => c.Text.Length > 0))
+            .Where(t => t.Kind == TrackKind.Text && t.Clips.Any(c => c.Text.Length > 0))
             .OrderByDescending(t => t.Name == "Captions")   // prefer the transcript track
             .FirstOrDefault();
         if (source == null)
@@ -411,7 +411,7 @@ public partial class CopilotViewModel : AiToolViewModel
         var sourceId = source.Id;
         _editor.Edit($"Translate captions to {language}", p =>
         {
-            var track = TimelineOps.AddTrack(p, TrackKind.Caption);
+            var track = TimelineOps.AddTrack(p, TrackKind.Text);
             track.Name = $"Captions ({language})";
             for (var i = 0; i < clips.Count; i++)
             {

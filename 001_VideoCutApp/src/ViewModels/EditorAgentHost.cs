@@ -65,11 +65,11 @@ public sealed class EditorAgentHost : IAgentHost, ISpeechHost
 
     public Task<bool> ConfirmAsync(string title, string message) => Confirm(title, message);
 
-    public Task<Clip> GenerateVideoAsync(string prompt, int seconds, double start, string trackName,
+    public Task<Clip?> GenerateVideoAsync(string prompt, int seconds, double start, string trackName,
         bool fromFrame, bool audio, CancellationToken ct)
         => _editor.Studio.GenerateVideoForAgentAsync(prompt, seconds, start, trackName, fromFrame, audio, ct);
 
-    public Task<Clip> GenerateImageAsync(string prompt, double start, double duration, string trackName, CancellationToken ct)
+    public Task<Clip?> GenerateImageAsync(string prompt, double start, double duration, string trackName, CancellationToken ct)
         => _editor.Studio.GenerateImageForAgentAsync(prompt, start, duration, trackName, ct);
 
     public Task<IReadOnlyList<TimedWord>> SourceWordsAsync(Guid mediaId, bool transcribe, CancellationToken ct)

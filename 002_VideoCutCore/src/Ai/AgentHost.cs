@@ -26,8 +26,9 @@ public interface IAgentHost : ISpeechHost
     /// pending prompt cannot be cancelled through this interface.
     /// </summary>
     Task<bool> ConfirmAsync(string title, string message);  // Step-tier confirmation
-    Task<Clip> GenerateVideoAsync(string prompt, int seconds, double start, string trackName, bool fromFrame, bool audio, CancellationToken ct);
-    Task<Clip> GenerateImageAsync(string prompt, double start, double duration, string trackName, CancellationToken ct);
+    /// <summary>The generated clip, or null when the user declined the cost.</summary>
+    Task<Clip?> GenerateVideoAsync(string prompt, int seconds, double start, string trackName, bool fromFrame, bool audio, CancellationToken ct);
+    Task<Clip?> GenerateImageAsync(string prompt, double start, double duration, string trackName, CancellationToken ct);
     Task<string> ExportAsync(string fileName, int shortSide, CancellationToken ct);
 }
 

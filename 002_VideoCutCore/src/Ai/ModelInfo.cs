@@ -91,8 +91,9 @@ public sealed record VideoModelSpec(
 }
 
 /// A chat-with-tools result: the assistant message to store, any tool calls to
-/// execute, and token usage for the cost log.
+/// execute, and token usage for the cost log. CostUsd is what the server reported the call cost
+/// (usage.cost_usd), null when it reported none.
 public sealed record ToolChatResult(
     System.Text.Json.Nodes.JsonObject AssistantMessage,
     List<ToolCall> Calls,
-    int PromptTokens, int CompletionTokens);
+    int PromptTokens, int CompletionTokens, double? CostUsd = null);

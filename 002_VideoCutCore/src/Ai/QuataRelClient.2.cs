@@ -571,7 +571,7 @@ public sealed class QuataRelClient : IDisposable
             }
             assistant["tool_calls"] = arr;
         }
-        return new ToolChatResult(assistant, calls, Usage("prompt_tokens"), Usage("completion_tokens"));
+        return new ToolChatResult(assistant, calls, Usage("prompt_tokens"), Usage("completion_tokens"), Cost(r));
 
         // Missing usage counts as 0 tokens.
         int Usage(string k) => r.TryGetProperty("usage", out var u) && u.ValueKind == JsonValueKind.Object &&
