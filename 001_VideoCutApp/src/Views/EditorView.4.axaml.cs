@@ -11,7 +11,23 @@ namespace VideoCut.App.Views;
 
 public partial class EditorView : UserControl
 {
-    private static Control BuildQuickActionGroup()
+    /// <summary>
+    /// A quick-action card from the QuickActionCard template, with its steps as bullet lines and
+    /// its tools as chips.
+    /// </summary>
+    private Control BuildQuickActionItem()
+    {
+        var card = ((IDataTemplate)Resources["QuickActionCard"]!).Build(null)!;
+        var scope = NameScope.GetNameScope(card)!;
+        var steps = scope.Find<ItemsControl>("StepLines")!;
+        steps.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildBulletLine());
+        var tools = scope.Find<ItemsControl>("ToolChips")!;
+        tools.ItemsPanel = new FuncTemplate<Panel?>(ItemTemplates.BuildItemsPanel);
+        tools.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildToolChip());
+        return card;
+    }
+
+    private Control BuildQuickActionGroup()
     {
         var panel = new StackPanel
         {

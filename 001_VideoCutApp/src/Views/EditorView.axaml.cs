@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -20,6 +21,21 @@ public partial class EditorView : UserControl {
 
     public EditorView() {
         InitializeComponent();
+        // Lists whose rows are built in code (the item builders of the EditorView.N pieces).
+        MediaList.ItemTemplate = new FuncDataTemplate<MediaItemViewModel>((_, _) => BuildMediaItem());
+        MarkerList.ItemTemplate = CreateMarkerItemTemplate();
+        WordList.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
+        WordList.ItemTemplate = WordToggleTemplate;
+        VoiceRows.ItemTemplate = VoiceModelRowTemplate;
+        WhisperModelPicker.ItemTemplate = TitleTemplate;
+        foreach (var picker in new[] { MatchOriginalPicker, MatchCorrectedPicker }) {
+            picker.ItemTemplate = TrimmedNameTemplate;
+            picker.SelectionBoxItemTemplate = TrimmedNameSelectionTemplate;
+        }
+        QuickGroupList.ItemTemplate = new FuncDataTemplate<QuickGroup>((_, _) => BuildQuickActionGroup());
+        ChatList.ItemTemplate = new FuncDataTemplate<ChatItem>((_, _) => BuildChatMessage());
+        ClipIdeaList.ItemTemplate = new FuncDataTemplate<ClipIdeaItem>((_, _) => ItemTemplates.BuildStepCard());
+        TitleList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildLogLine());
         // Tunnel routing lets this handler see keys before a focused child control consumes them.
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         Timeline.ScrollChanged += SyncScrollBar;
