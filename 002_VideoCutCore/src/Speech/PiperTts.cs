@@ -21,6 +21,13 @@ public sealed class PiperTts : ITtsEngine
     public static string Root => AppInfo.Env("PIPER_DIR") ?? Path.Combine(AppInfo.LocalDir, "piper");
     public static string VoicesDir => Path.Combine(Root, "voices");
 
+    /// <summary>
+    /// PIPER_URL replaces both download hosts: the program archive, the voice catalogue and the
+    /// voices are then fetched from that one base URL (a mirror, or the local stand-in host).
+    /// </summary>
+    private static string Base(string real) =>
+        AppInfo.Env("PIPER_URL") is { } url ? url.TrimEnd('/') + "/" : real;
+
     public static string? FindExe()
     {
         string exe = OperatingSystem.IsWindows() ? "piper.exe" : "piper";
@@ -68,7 +75,7 @@ public sealed class PiperTts : ITtsEngine
         string archive = Path.Combine(Root, asset + ".part");
 
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        await Download(http, ReleaseBase + asset, archive, progress, ct);
+        await Download(http, Base(ReleaseBase) + asset, archive, progress, ct);
         try
         {
             if (asset.EndsWith(".zip"))
@@ -257,7 +264,7 @@ public sealed class PiperTts : ITtsEngine
                 return;
         }
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
-        string json = await http.GetStringAsync(VoicesBase + "voices.json", ct);
+        string json = await http.GetStringAsync(Base(VoicesBase) + "voices.json", ct);
         // Parsing happens before writing, so a response that fails to parse never replaces the
         // cached copy. Network errors propagate to the caller.
         ParseCatalog(json);
@@ -337,10 +344,10 @@ public sealed class PiperTts : ITtsEngine
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(20) };
         // The settings file goes first, straight to its final name. The model goes through .part
         // and a rename, so InstalledVoiceKeys sees the voice only once both are complete.
-        await Download(http, VoicesBase + f.config,
+        await Download(http, Base(VoicesBase) + f.config,
             Path.Combine(VoicesDir, key + ".onnx.json"), null, ct);
         string onnx = Path.Combine(VoicesDir, key + ".onnx");
-        await Download(http, VoicesBase + f.onnx, onnx + ".part", progress, ct);
+        await Download(http, Base(VoicesBase) + f.onnx, onnx + ".part", progress, ct);
         File.Move(onnx + ".part", onnx, overwrite: true);
     }
 
