@@ -55,6 +55,8 @@ public partial class SceneItem : ObservableObject
     [ObservableProperty] private string _visual = "";
     [ObservableProperty] private int _seconds = 5;
     [ObservableProperty] private string _state = "";
+    /// <summary>Draw the scene's first frame with the image model before the video is made.</summary>
+    [ObservableProperty] private bool _useImage = true;
 }
 
 /// <summary>One row of the voices list: a model the user might download.</summary>

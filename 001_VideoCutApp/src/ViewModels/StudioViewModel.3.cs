@@ -21,6 +21,7 @@ public partial class StudioViewModel : AiToolViewModel
         // An empty list leaves the current pickers and pricing as they are rather than emptying
         // them.
         if (available.Count == 0) return;
+        _availableModels = available;
         var settings = _editor.Services.Settings;
 
         // Live video pricing from the model catalog is preferred over the shipped estimates.
@@ -74,7 +75,7 @@ public partial class StudioViewModel : AiToolViewModel
         string path = await GenerateVideoFileAsync(prompt, seconds, firstFrame, audio, "agent", null, ct);
         Record("video", path, prompt, VideoModel, $"{seconds}s · {Resolution} · by the AI agent");
         // Clips generated without audio are added muted.
-        return await _editor.AddGeneratedAsync(path, start, track, seconds, muted: !audio);
+        return await _editor.AddGeneratedAsync(path, start, track, seconds, mute: !audio);
     }
 
     /// <summary>Generate an image on the agent's behalf: an image clip at <paramref name="start"/>
@@ -272,7 +273,7 @@ public partial class StudioViewModel : AiToolViewModel
                 string path = await GenerateVideoFileAsync(item.Prompt, seconds[i], null, false, "broll",
                     s => { WorkingText = $"B-roll {i + 1}/{todo.Count}: {s}"; item.State = s; }, ct);
                 Record("video", path, item.Prompt, VideoModel, $"{seconds[i]}s · {Resolution} · B-roll");
-                await _editor.AddGeneratedAsync(path, item.Start, "B-roll", item.Duration, muted: true);
+                await _editor.AddGeneratedAsync(path, item.Start, "B-roll", item.Duration, mute: true);
                 item.State = "Added";
                 done++;
             }
@@ -312,10 +313,12 @@ public partial class StudioViewModel : AiToolViewModel
             Error("Your quatarel.cloud key has no image models — untick \"Use an AI picture\" or add an image-squad key.");
             return;
         }
-        var seconds = todo.Select(s => Math.Clamp((int)Math.Round(s.Seconds), 4, MaxSeconds)).ToList();
+        var seconds = todo.Select(s => Math.Clamp(s.Seconds, 4, MaxSeconds)).ToList();
         if (!await ConfirmCost("Scene movie", seconds.Sum(), todo.Count)) return;
 
         int done = 0;
+        // Each scene follows the one before it, starting at the end of the timeline.
+        double at = _editor.Duration;
         for (int i = 0; i < todo.Count; i++)
         {
             var item = todo[i];
@@ -338,7 +341,8 @@ public partial class StudioViewModel : AiToolViewModel
                 string path = await GenerateVideoFileAsync(item.Visual, seconds[i], image, false, "scene",
                     s => { WorkingText = $"Scene {i + 1}/{todo.Count}: {s}"; item.State = s; }, ct);
                 Record("video", path, item.Visual, VideoModel, $"scene {item.Number} · {seconds[i]}s · {Resolution}");
-                await _editor.AddGeneratedAsync(path, 0, "V1", null);
+                var clip = await _editor.AddGeneratedAsync(path, at, "V1", null);
+                at = clip?.End ?? at + seconds[i];
                 item.State = "Added";
                 done++;
             }
@@ -355,10 +359,10 @@ public partial class StudioViewModel : AiToolViewModel
     {
         _editor.Edit("Add caption", p =>
         {
-            var track = p.Tracks.FirstOrDefault(t => t.Kind == TrackKind.Caption && t.Name == "Captions");
+            var track = p.Tracks.FirstOrDefault(t => t.Kind == TrackKind.Text && t.Name == "Captions");
             if (track is null)
             {
-                track = TimelineOps.AddTrack(p, TrackKind.Caption);
+                track = TimelineOps.AddTrack(p, TrackKind.Text);
                 track.Name = "Captions";
             }
             // Removes every caption that overlaps [start, start + duration). Clips that only touch

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using VideoCut.Core.Speech;
 
 namespace VideoCut.App.ViewModels;
 
@@ -65,13 +64,6 @@ public partial class StudioViewModel : AiToolViewModel
     private int _imageSizeIndex;
 
     /// <summary>
-    /// Selected aspect ratio; it starts at 1, so the second option is the default rather than the
-    /// first. Like size and count, it refreshes ImageCostText.
-    /// </summary>
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(ImageCostText))]
-    private int _imageRatioIndex = 1;
-
-    /// <summary>
     /// Selected output format. Unlike size, ratio and count, it carries no notice for
     /// ImageCostText, so changing the format does not refresh the cost text.
     /// </summary>
@@ -86,9 +78,6 @@ public partial class StudioViewModel : AiToolViewModel
     /// <summary>语音合成文本</summary>
     [ObservableProperty] private string _speechText = "";
 
-    /// <summary>音色</summary>
-    [ObservableProperty] private VoiceInfo _speechVoice;
-
     /// <summary>语速</summary>
     [ObservableProperty] private double _speechSpeed = 1.0;
 
@@ -100,10 +89,6 @@ public partial class StudioViewModel : AiToolViewModel
     /// <summary>音效时长（秒）</summary>
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(SoundCostText))]
     private int _soundSeconds = 3;
-
-    // ============ 资产库 ============
-
-    [ObservableProperty] private int _galleryFilterIndex;
 
     // ============ 工具面板 ============
 
@@ -137,7 +122,7 @@ public partial class StudioViewModel : AiToolViewModel
     private int _videoModelIndex;
 
     /// <summary>剪辑资产库条数</summary>
-    [ObservableProperty] private int _brollCount;
+    [ObservableProperty] private int _brollCount = 5;
 
     /// <summary>
     /// Stored on its own rather than computed from BrollCount, so each must be set separately; a

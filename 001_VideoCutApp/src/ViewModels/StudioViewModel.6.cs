@@ -30,7 +30,9 @@ public partial class StudioViewModel : AiToolViewModel
         string Details, double? Cost, long? Seed, string TaskId, bool IsDraft, double Duration,
         DateTime Created, CreationSettings Settings);
 
-    private async Task GenerateVideoItemAsync(VideoRequest request, string? details, string prefix, double at, string track)
+    /// <summary>Runs one video job as a card of the gallery: submit, poll, download, then place it
+    /// at <paramref name="at"/> on <paramref name="track"/> (or only in the media bin).</summary>
+    private async Task RunVideoJobAsync(VideoRequest request, double at, string track, string prefix, string? details = null)
     {
         // Counts every kind of reference together, so the details show a single total.
         int references = request.ReferenceImages.Count + request.ReferenceVideos.Count + request.ReferenceAudios.Count;

@@ -24,14 +24,6 @@ public partial class StudioViewModel : AiToolViewModel
 {
     private readonly EditorViewModel _editor;
 
-    [ObservableProperty] private bool _hasKey;
-    [ObservableProperty] private int _chatModelIndex;
-    [ObservableProperty] private int _imageModelIndex;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(VideoCostText), nameof(MaxSeconds))]
-    private int _videoModelIndex;
-
-    [ObservableProperty] private bool _hasBroll;
     [ObservableProperty] private bool _hasScenes;
     [ObservableProperty] private bool _sceneVoiceover;
     [ObservableProperty] private VoiceInfo? _speechVoice;
@@ -46,12 +38,7 @@ public partial class StudioViewModel : AiToolViewModel
     public event Action? ShowStudioRequested;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ImageCostText))]
-    private int _imageSizeIndex;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ImageCostText))]
     private int _imageRatioIndex;
-
-    [ObservableProperty] private int _imageFormatIndex;
 
     /// <summary>
     /// The resolution the API is asked for: the requested one, or 480p when drawing a cheap draft first.
@@ -92,25 +79,6 @@ public partial class StudioViewModel : AiToolViewModel
     private bool _videoAutoLength;
 
     [ObservableProperty] private int _videoRatioIndex;
-    [ObservableProperty] private bool _videoCameraFixed;
-    [ObservableProperty] private bool _videoHighBitrate;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(VideoCostText))]
-    private bool _videoDraft;
-
-    [ObservableProperty] private bool _videoKeepLastFrame;
-    [ObservableProperty] private int _taskTypeIndex;
-    [ObservableProperty] private bool _videoFromFrame;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasFirstFrame), nameof(HasFramesSet))]
-    private RefItem? _firstFrame;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasLastFrame), nameof(HasFramesSet))]
-    private RefItem? _lastFrame;
-
-    [ObservableProperty] private bool _imageFromFrame;
-
-    [ObservableProperty] private Bitmap _thumbnail = null!;
 
     /// <summary>
     /// Which sort of creations the gallery is showing.
@@ -219,8 +187,9 @@ public partial class StudioViewModel : AiToolViewModel
     private void UpdateVideoOptions()
     {
         // This is read before Clear because VideoRatio indexes the list that is about to be
-        // rebuilt.
+        // rebuilt, and a picker bound to the list resets the index when it is cleared.
         var previousRatio = VideoRatio;
+        var matchProject = VideoRatioIndex == 0;
         VideoRatios.Clear();
         VideoRatios.Add("Match project (" + Ratio + ")");
         foreach (var ratio in VideoSpec.Ratios)
@@ -230,7 +199,7 @@ public partial class StudioViewModel : AiToolViewModel
 
         // A "Match project" choice stays at index 0. Any other choice is looked up by name in the
         // new model's list and falls back to index 0 if that model lacks it.
-        VideoRatioIndex = VideoRatioIndex == 0 ? 0 : Math.Max(0, VideoRatios.IndexOf(previousRatio));
+        VideoRatioIndex = matchProject ? 0 : Math.Max(0, VideoRatios.IndexOf(previousRatio));
         if (!SupportsDrafts)
         {
             VideoDraft = false;
