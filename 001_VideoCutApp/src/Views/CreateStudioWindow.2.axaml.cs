@@ -47,7 +47,7 @@ public partial class CreateStudioWindow : Window
 
         // UniformToFill fills the 64x40 frame and crops the overflow.
         var image = new Image { Stretch = Stretch.UniformToFill };
-        image[!Image.SourceProperty] = new Binding("Thumbnail");
+        image[!Image.SourceProperty] = new Binding("Preview");
 
         // ClipToBounds trims the cropped image to the rounded corners.
         var thumbnail = new Border
@@ -70,7 +70,7 @@ public partial class CreateStudioWindow : Window
             FontWeight = FontWeight.SemiBold,
             FontSize = 12
         };
-        title[!TextBlock.TextProperty] = new Binding("Name");
+        title[!TextBlock.TextProperty] = new Binding("Label");
         texts.Children.Add(title);
 
         var subtitle = new TextBlock
@@ -79,7 +79,7 @@ public partial class CreateStudioWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         subtitle.Classes.Add("muted");
-        subtitle[!TextBlock.TextProperty] = new Binding("Path");
+        subtitle[!TextBlock.TextProperty] = new Binding("Source");
         texts.Children.Add(subtitle);
         grid.Children.Add(texts);
 
@@ -90,9 +90,9 @@ public partial class CreateStudioWindow : Window
         };
         Grid.SetColumn(actions, 3);
 
-        var insertName = new Button { Content = "Insert name" };
+        var insertName = new Button { Content = "Insert tag" };
         insertName.Classes.Add("tool");
-        insertName[!Button.CommandProperty] = WindowCommand(nameof(StudioViewModel.InsertNameCommand));
+        insertName[!Button.CommandProperty] = WindowCommand(nameof(StudioViewModel.InsertTagCommand));
         // An empty binding passes the row's own item as the command parameter, so the command
         // knows which entry to act on.
         insertName[!Button.CommandParameterProperty] = new Binding();
@@ -100,7 +100,7 @@ public partial class CreateStudioWindow : Window
 
         var remove = new Button { Content = "Remove" };
         remove.Classes.Add("tool");
-        remove[!Button.CommandProperty] = WindowCommand(nameof(StudioViewModel.RemoveCommand));
+        remove[!Button.CommandProperty] = WindowCommand(nameof(StudioViewModel.RemoveRefCommand));
         remove[!Button.CommandParameterProperty] = new Binding();
         actions.Children.Add(remove);
         grid.Children.Add(actions);

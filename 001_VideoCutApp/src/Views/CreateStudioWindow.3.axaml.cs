@@ -5,7 +5,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using VideoCut.App.ViewModels;
 using VideoCut.Core;
-using VideoCut.Core.Models;
+using VideoCut.Core.Model;
 
 namespace VideoCut.App.Views;
 

@@ -16,7 +16,7 @@ public partial class CreateStudioWindow : Window
     {
         /// <summary>
         /// Builds one clip card. Its DataContext is expected to be a clip that exposes Thumbnail,
-        /// HasThumbnail, IsAudio, IsRunning, IsDone, IsFailed, IsPreview, Status and the label
+        /// HasThumbnail, IsAudio, IsRunning, IsDone, IsFailed, CanMakeFinal, Status and the label
         /// properties bound below.
         /// </summary>
         public static object Build_10(IServiceProvider serviceProvider)
@@ -44,7 +44,7 @@ public partial class CreateStudioWindow : Window
                 VerticalContentAlignment = VerticalAlignment.Stretch
             };
             stack.Children.Add(preview);
-            preview.Bind(Button.CommandProperty, WindowCommand("OpenFullSizeCommand"));
+            preview.Bind(Button.CommandProperty, WindowCommand("OpenCreationCommand"));
             // An empty Binding passes the card's own DataContext, the clip, as the parameter.
             // Every command on the card relies on this to know which clip it acts on.
             preview.Bind(Button.CommandParameterProperty, new Binding());
@@ -98,25 +98,25 @@ public partial class CreateStudioWindow : Window
             firstChip.Classes.Add("chip");
             var firstChipText = new TextBlock();
             firstChip.Child = firstChipText;
-            firstChipText.Bind(TextBlock.TextProperty, new Binding("ModelLabel"));
+            firstChipText.Bind(TextBlock.TextProperty, new Binding("Model"));
 
             var secondChip = new Border();
             chips.Children.Add(secondChip);
             secondChip.Classes.Add("chip");
             // The chip is hidden when its label is null or empty, so no empty pill is drawn. The
             // model chip has no such check and always shows.
-            secondChip.Bind(Visual.IsVisibleProperty, new Binding("DurationLabel") { Converter = StringConverters.IsNotNullOrEmpty });
+            secondChip.Bind(Visual.IsVisibleProperty, new Binding("KindText") { Converter = StringConverters.IsNotNullOrEmpty });
             var secondChipText = new TextBlock();
             secondChip.Child = secondChipText;
-            secondChipText.Bind(TextBlock.TextProperty, new Binding("DurationLabel"));
+            secondChipText.Bind(TextBlock.TextProperty, new Binding("KindText"));
 
             var thirdChip = new Border();
             chips.Children.Add(thirdChip);
             thirdChip.Classes.Add("chip");
-            thirdChip.Bind(Visual.IsVisibleProperty, new Binding("SizeLabel") { Converter = StringConverters.IsNotNullOrEmpty });
+            thirdChip.Bind(Visual.IsVisibleProperty, new Binding("CostText") { Converter = StringConverters.IsNotNullOrEmpty });
             var thirdChipText = new TextBlock();
             thirdChip.Child = thirdChipText;
-            thirdChipText.Bind(TextBlock.TextProperty, new Binding("SizeLabel"));
+            thirdChipText.Bind(TextBlock.TextProperty, new Binding("CostText"));
 
             var prompt = new TextBlock();
             stack.Children.Add(prompt);
@@ -133,11 +133,11 @@ public partial class CreateStudioWindow : Window
             info.Classes.Add("muted");
             info.TextWrapping = TextWrapping.Wrap;
             var dateRun = new Run();
-            dateRun.Bind(Run.TextProperty, new Binding("DateText"));
+            dateRun.Bind(Run.TextProperty, new Binding("Created") { StringFormat = "{0:d MMM, HH:mm}" });
             info.Inlines!.Add(dateRun);
             info.Inlines.Add(new Run { Text = " · " });
             var detailRun = new Run();
-            detailRun.Bind(Run.TextProperty, new Binding("DetailText"));
+            detailRun.Bind(Run.TextProperty, new Binding("Details"));
             info.Inlines.Add(detailRun);
 
             var error = new TextBlock();
@@ -171,12 +171,12 @@ public partial class CreateStudioWindow : Window
             addButton.Content = "Add to timeline";
             addButton.HorizontalAlignment = HorizontalAlignment.Stretch;
             addButton.HorizontalContentAlignment = HorizontalAlignment.Center;
-            addButton.Bind(Button.CommandProperty, WindowCommand("AddToTimelineCommand"));
+            addButton.Bind(Button.CommandProperty, WindowCommand("AddCreationToTimelineCommand"));
             addButton.Bind(Button.CommandParameterProperty, new Binding());
             ToolTip.SetTip(addButton, "Places it at the playhead");
-            // Both primary buttons sit in column 0, and opposite IsPreview bindings keep only one
+            // Both primary buttons sit in column 0, and opposite CanMakeFinal bindings keep only one
             // visible at a time. The leading "!" negates the bound value.
-            addButton.Bind(Visual.IsVisibleProperty, new Binding("!IsPreview"));
+            addButton.Bind(Visual.IsVisibleProperty, new Binding("!CanMakeFinal"));
 
             var finalButton = new Button();
             actions.Children.Add(finalButton);
@@ -184,7 +184,7 @@ public partial class CreateStudioWindow : Window
             finalButton.Content = "Make final 1080p";
             finalButton.HorizontalAlignment = HorizontalAlignment.Stretch;
             finalButton.HorizontalContentAlignment = HorizontalAlignment.Center;
-            finalButton.Bind(Visual.IsVisibleProperty, new Binding("IsPreview"));
+            finalButton.Bind(Visual.IsVisibleProperty, new Binding("CanMakeFinal"));
             finalButton.Bind(Button.CommandProperty, WindowCommand("MakeFinalCommand"));
             finalButton.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -205,8 +205,8 @@ public partial class CreateStudioWindow : Window
             // This item shows only for previews, where the primary slot holds "Make final"
             // instead. This keeps adding to the timeline reachable for previews without
             // duplicating the button for finished clips.
-            addItem.Bind(Visual.IsVisibleProperty, new Binding("IsPreview"));
-            addItem.Bind(MenuItem.CommandProperty, WindowCommand("AddToTimelineCommand"));
+            addItem.Bind(Visual.IsVisibleProperty, new Binding("CanMakeFinal"));
+            addItem.Bind(MenuItem.CommandProperty, WindowCommand("AddCreationToTimelineCommand"));
             addItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
             var continueItem = new MenuItem { Header = "Continue it (its last frame starts a new video)" };
@@ -230,19 +230,19 @@ public partial class CreateStudioWindow : Window
 
             var openItem = new MenuItem { Header = "Open full size" };
             menu.Items.Add(openItem);
-            openItem.Bind(MenuItem.CommandProperty, WindowCommand("OpenFullSizeCommand"));
+            openItem.Bind(MenuItem.CommandProperty, WindowCommand("OpenCreationCommand"));
             openItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
             var showFileItem = new MenuItem { Header = "Show the file" };
             menu.Items.Add(showFileItem);
-            showFileItem.Bind(MenuItem.CommandProperty, WindowCommand("ShowFileCommand"));
+            showFileItem.Bind(MenuItem.CommandProperty, WindowCommand("RevealCreationCommand"));
             showFileItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
             menu.Items.Add(new Separator());
 
             var removeItem = new MenuItem { Header = "Remove from this list" };
             menu.Items.Add(removeItem);
-            removeItem.Bind(MenuItem.CommandProperty, WindowCommand("RemoveCommand"));
+            removeItem.Bind(MenuItem.CommandProperty, WindowCommand("RemoveCreationCommand"));
             removeItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
             moreButton.Flyout = menu;
@@ -255,7 +255,7 @@ public partial class CreateStudioWindow : Window
             runningActions.Children.Add(cancelButton);
             cancelButton.Classes.Add("tool");
             cancelButton.Content = "Cancel";
-            cancelButton.Bind(Button.CommandProperty, WindowCommand("CancelCommand"));
+            cancelButton.Bind(Button.CommandProperty, WindowCommand("CancelCreationCommand"));
             cancelButton.Bind(Button.CommandParameterProperty, new Binding());
 
             var failedActions = new WrapPanel();
@@ -275,26 +275,10 @@ public partial class CreateStudioWindow : Window
             failedActions.Children.Add(removeButton);
             removeButton.Classes.Add("tool");
             removeButton.Content = "Remove";
-            removeButton.Bind(Button.CommandProperty, WindowCommand("RemoveCommand"));
+            removeButton.Bind(Button.CommandProperty, WindowCommand("RemoveCreationCommand"));
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
 
             return card;
-        }
-
-        /// <summary>
-        /// Clip commands live on the window's view model, not on the clip, so this binding climbs
-        /// to the nearest Window ancestor and reads the named command from its DataContext. If the
-        /// card is not yet inside a Window, the command stays unbound.
-        /// </summary>
-        private static Binding WindowCommand(string commandName)
-        {
-            return new Binding("DataContext." + commandName)
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-                {
-                    AncestorType = typeof(Window)
-                }
-            };
         }
     }
 }

@@ -1,10 +1,11 @@
 using System;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using VideoCut.App.ViewModels;
-using VideoCut.Core.Services;
+using Avalonia.Platform.Storage;
 
 namespace VideoCut.App.Views;
 
@@ -14,6 +15,17 @@ public partial class CreateStudioWindow : Window
     public CreateStudioWindow()
     {
         InitializeComponent();
+
+        // The item builders of the other parts of this class are the lists' templates.
+        RefImageList.ItemTemplate = MediaItemTemplate;
+        InputImageList.ItemTemplate = MediaItemTemplate;
+        RefVideoList.ItemTemplate = new FuncDataTemplate<RefItem>((_, _) => BuildTagRow());
+        RefAudioList.ItemTemplate = new FuncDataTemplate<RefItem>((_, _) => BuildTagRow());
+        SpeechVoiceList.ItemTemplate = TextItemTemplate;
+        BrollList.ItemTemplate = new FuncDataTemplate<BrollItem>((_, _) => BuildSelectableBlockCard());
+        SceneList.ItemTemplate = new FuncDataTemplate<SceneItem>((_, _) => BuildSceneCard());
+        GalleryList.ItemsPanel = new FuncTemplate<Panel?>(BuildRenderSurfaceGrid);
+        GalleryList.ItemTemplate = new FuncDataTemplate<CreationItem>((_, _) => (Control)XamlClosure_2.Build_10(null!));
 
         // Whole-window drag-drop: accept image files dropped anywhere, append as reference images.
         DragDrop.SetAllowDrop(this, true);

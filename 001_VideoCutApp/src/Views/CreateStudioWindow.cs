@@ -10,11 +10,6 @@ public partial class CreateStudioWindow : Window
 {
     private static Control BuildTagRow() => CreateTagRow();
 
-    /// <summary>
-    /// Both builders return identical rows.
-    /// </summary>
-    private static Control BuildOtherTagRow() => CreateTagRow();
-
     private static Grid CreateTagRow()
     {
         var grid = new Grid
@@ -34,7 +29,7 @@ public partial class CreateStudioWindow : Window
             FontWeight = FontWeight.SemiBold,
             FontSize = 12
         };
-        title.Bind(TextBlock.TextProperty, new Binding("ExperimentName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         textPanel.Children.Add(title);
 
         var subtitle = new TextBlock
@@ -43,7 +38,7 @@ public partial class CreateStudioWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         subtitle.Classes.Add("muted");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Source"));
         textPanel.Children.Add(subtitle);
 
         grid.Children.Add(textPanel);
@@ -53,7 +48,7 @@ public partial class CreateStudioWindow : Window
         // text so the subtitle trims with an ellipsis.
         Grid.SetColumn(buttonPanel, 1);
         buttonPanel.Children.Add(CreateToolButton("Insert tag", "InsertTagCommand"));
-        buttonPanel.Children.Add(CreateToolButton("Remove", "RemoveTagCommand"));
+        buttonPanel.Children.Add(CreateToolButton("Remove", "RemoveRefCommand"));
         grid.Children.Add(buttonPanel);
 
         return grid;
@@ -65,13 +60,7 @@ public partial class CreateStudioWindow : Window
         button.Classes.Add("tool");
         // The row's DataContext is the item, so the command is looked up on the enclosing Window's
         // DataContext instead; a row outside a Window gets no command.
-        button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-            {
-                AncestorType = typeof(Window)
-            }
-        });
+        button.Bind(Button.CommandProperty, WindowCommand(commandName));
         // An empty binding passes the row's own item as the command parameter, telling the shared
         // window command which item to act on.
         button.Bind(Button.CommandParameterProperty, new Binding());

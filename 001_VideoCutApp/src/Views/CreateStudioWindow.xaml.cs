@@ -28,14 +28,14 @@ public partial class CreateStudioWindow : Window
 
         header.Children.Add(new CheckBox
         {
-            [!CheckBox.IsCheckedProperty] = new Binding("IsSelected"),
+            [!CheckBox.IsCheckedProperty] = new Binding("Selected"),
             MinHeight = 0,
             Padding = new Thickness(4, 0, 4, 0)
         });
 
         var title = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("TimeText"),
             FontSize = 11.5,
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.SemiBold
@@ -48,21 +48,21 @@ public partial class CreateStudioWindow : Window
         content.Children.Add(header);
         content.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("Text"),
+            [!TextBox.TextProperty] = new Binding("Prompt"),
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             FontSize = 12
         });
         content.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Detail"),
+            [!TextBlock.TextProperty] = new Binding("Why"),
             Classes = { "muted" },
             FontSize = 11,
             TextWrapping = TextWrapping.Wrap
         });
         content.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Status"),
+            [!TextBlock.TextProperty] = new Binding("State"),
             FontSize = 11,
             Foreground = StatusForeground,
             TextWrapping = TextWrapping.Wrap
@@ -90,7 +90,7 @@ public partial class CreateStudioWindow : Window
 
         header.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("SceneNumber") { StringFormat = "Scene {0}" },
+            [!TextBlock.TextProperty] = new Binding("Number") { StringFormat = "Scene {0}" },
             FontWeight = FontWeight.SemiBold,
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center
@@ -99,7 +99,7 @@ public partial class CreateStudioWindow : Window
         // Minimum and Maximum clamp the bound duration to 4–15 seconds; "0s" shows 7 as "7s".
         var duration = new NumericUpDown
         {
-            [!NumericUpDown.ValueProperty] = new Binding("DurationSeconds"),
+            [!NumericUpDown.ValueProperty] = new Binding("Seconds"),
             Minimum = 4,
             Maximum = 15,
             Increment = 1,
@@ -113,21 +113,27 @@ public partial class CreateStudioWindow : Window
         content.Children.Add(header);
         content.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Caption"),
+            [!TextBlock.TextProperty] = new Binding("Narration"),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
             FontStyle = FontStyle.Italic
         });
         content.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("Text"),
+            [!TextBox.TextProperty] = new Binding("Visual"),
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             FontSize = 12
         });
+        content.Children.Add(new CheckBox
+        {
+            [!CheckBox.IsCheckedProperty] = new Binding("UseImage"),
+            Content = "Use an AI picture",
+            FontSize = 11
+        });
         content.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Status"),
+            [!TextBlock.TextProperty] = new Binding("State"),
             FontSize = 11,
             Foreground = StatusForeground,
             TextWrapping = TextWrapping.Wrap
