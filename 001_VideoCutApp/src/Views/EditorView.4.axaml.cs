@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using VideoCut.App.ViewModels;
@@ -18,10 +19,10 @@ public partial class EditorView : UserControl
     private Control BuildQuickActionItem()
     {
         var card = ((IDataTemplate)Resources["QuickActionCard"]!).Build(null)!;
-        var scope = NameScope.GetNameScope(card)!;
-        var steps = scope.Find<ItemsControl>("StepLines")!;
+        var lists = card.GetLogicalDescendants().OfType<ItemsControl>().ToList();
+        var steps = lists.First(l => l.Name == "StepLines");
         steps.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildBulletLine());
-        var tools = scope.Find<ItemsControl>("ToolChips")!;
+        var tools = lists.First(l => l.Name == "ToolChips");
         tools.ItemsPanel = new FuncTemplate<Panel?>(ItemTemplates.BuildItemsPanel);
         tools.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildToolChip());
         return card;

@@ -1,0 +1,24 @@
+using Avalonia.Headless.XUnit;
+using VideoCut.App.Services;
+using VideoCut.App.ViewModels;
+
+namespace VideoCut.Tests.App;
+
+public class CompositionTests
+{
+    [AvaloniaFact]
+    public void StartShowsProjectsAndOpensTheEditor()
+    {
+        using var services = AppServices.Create();
+        var main = new MainWindowViewModel(services);
+        var projects = Assert.IsType<ProjectsViewModel>(main.CurrentPage);
+
+        projects.NewProjectCommand.Execute(null);
+
+        var editor = Assert.IsType<EditorViewModel>(main.CurrentPage);
+        Assert.Equal(["Video 1", "Audio 1"], editor.Project.Tracks.Select(t => t.Name));
+        Assert.Contains(editor.ProjectName, main.Title);
+        main.OnClosing();
+        Assert.Contains(services.Store.List(), s => s.Id == editor.Project.Id);
+    }
+}
