@@ -131,7 +131,7 @@ public sealed class ProjectCardViewModel
     {
         Id = summary.Id;
         Name = summary.Name;
-        Subtitle = $"{Format.Duration(summary.Duration)} · {summary.Width}×{summary.Height} · {summary.ModifiedAt.ToLocalTime():g}";
+        Subtitle = $"{Format.Duration(summary.Duration)} · {summary.Width}×{summary.Height} · {summary.ModifiedAt.ToLocalTime():d MMM HH:mm}";
         if (summary.ThumbnailPath != null)
         {
             // Read into memory so the file is not held open while the editor rewrites it.

@@ -21,4 +21,22 @@ public class CompositionTests
         main.OnClosing();
         Assert.Contains(services.Store.List(), s => s.Id == editor.Project.Id);
     }
+
+    [AvaloniaFact]
+    public async Task BackSavesWithAThumbnailAndShowsTheUpdatedCard()
+    {
+        using var services = AppServices.Create();
+        var main = new MainWindowViewModel(services);
+        ((ProjectsViewModel)main.CurrentPage).NewProjectCommand.Execute(null);
+        var editor = (EditorViewModel)main.CurrentPage;
+        editor.AddTextCommand.Execute(null);
+        editor.ProjectName = "With a title";
+
+        await editor.BackCommand.ExecuteAsync(null);
+
+        var projects = Assert.IsType<ProjectsViewModel>(main.CurrentPage);
+        var card = projects.Projects.Single(c => c.Id == editor.Project.Id);
+        Assert.Equal("With a title", card.Name);
+        Assert.True(card.HasThumbnail);
+    }
 }
