@@ -18,8 +18,9 @@ public class CompositionTests
         var editor = Assert.IsType<EditorViewModel>(main.CurrentPage);
         Assert.Equal(["Video 1", "Audio 1"], editor.Project.Tracks.Select(t => t.Name));
         Assert.Contains(editor.ProjectName, main.Title);
+        editor.AddTextCommand.Execute(null);
         main.OnClosing();
-        Assert.Contains(services.Store.List(), s => s.Id == editor.Project.Id);
+        Assert.Single(services.Store.Load(editor.Project.Id).AllClips());
     }
 
     [AvaloniaFact]
