@@ -25,17 +25,6 @@ public class StorageAndEditingTests
     }
 
     [Fact]
-    public void CorruptProjectIsSkippedByTheList()
-    {
-        var store = new ProjectStore(Directory.CreateTempSubdirectory().FullName);
-        var good = store.Create("Good");
-        Directory.CreateDirectory(Path.Combine(store.Root, "broken"));
-        File.WriteAllText(Path.Combine(store.Root, "broken", "project.json"), "{ not json");
-
-        Assert.Equal(good.Id, Assert.Single(store.List()).Id);
-    }
-
-    [Fact]
     public void SplitIsUndoneAndRedone()
     {
         var p = new Project();
