@@ -472,28 +472,29 @@ public partial class AiPanelViewModel : ObservableObject, IDisposable
         {
             var track = TimelineOps.AddTrack(p, TrackKind.Text);
             track.Name = "Captions";
+            // Every timeline piece of the transcribed media, including the pieces left by word
+            // cuts, shows its part of a line; a part that was cut away maps to no piece.
+            var pieces = p.AllClips().Select(x => x.Item2).Where(c => c.MediaId == clip.MediaId).ToList();
             foreach (var segment in _transcript.Segments)
             {
                 foreach (var (text, s, e) in Chunk(segment))
                 {
-                    // The host is the clip containing the transcribed piece's start, looked up on
-                    // every track; segments outside that host's source range fail the mapping and
-                    // are skipped.
-                    if (p.AllClips().Select(x => x.Item2).FirstOrDefault(c => c.Contains(clip.Start)) is not { } host)
-                        continue;
-                    if (TimelineOps.SourceToTimeline(host, s, e) is not var (ts, te)) continue;
-                    track.Clips.Add(new Clip
+                    foreach (var host in pieces)
                     {
-                        Name = "Caption",
-                        Text = text,
-                        Start = ts,
-                        Duration = Math.Max(te - ts, 0.3),
-                        FontSize = Math.Round(p.Height / 20.0),
-                        Bold = true,
-                        Y = p.Height * 0.36,
-                        Background = "#B0000000",
-                    });
-                    count++;
+                        if (TimelineOps.SourceToTimeline(host, s, e) is not var (ts, te)) continue;
+                        track.Clips.Add(new Clip
+                        {
+                            Name = "Caption",
+                            Text = text,
+                            Start = ts,
+                            Duration = Math.Max(te - ts, 0.3),
+                            FontSize = Math.Round(p.Height / 20.0),
+                            Bold = true,
+                            Y = p.Height * 0.36,
+                            Background = "#B0000000",
+                        });
+                        count++;
+                    }
                 }
             }
             // Sorting first lets each caption be trimmed to end where the next starts: one at 2.0
