@@ -72,3 +72,5 @@ public class StandIn : IDisposable
 public sealed class AiBackendStandIn() : StandIn("ai-backend/server.py");
 
 public sealed class DownloadHostStandIn() : StandIn("downloads/host.py");
+
+public sealed class QuataRelStandIn() : StandIn("quatarel/server.py");
