@@ -75,18 +75,34 @@ public sealed class PiperTts : ITtsEngine
         string archive = Path.Combine(Root, asset + ".part");
 
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        await Download(http, Base(ReleaseBase) + asset, archive, progress, ct);
+        await DownloadAndExtract(http, Base(ReleaseBase) + asset, archive, Root, progress, ct);
+
+        string? exe = FindExe();
+        if (exe == null)
+            throw new InvalidDataException("The Piper download didn't contain the program.");
+        // Sets the mode to exactly owner read, write and execute, which clears any group and other
+        // bits.
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite |
+                UnixFileMode.UserExecute);
+    }
+
+    /// <summary>Downloads a release archive (.zip or .tar.gz) to <paramref name="archive"/> and unpacks it into <paramref name="root"/>.</summary>
+    internal static async Task DownloadAndExtract(HttpClient http, string url, string archive, string root,
+        IProgress<double>? progress, CancellationToken ct)
+    {
+        await Download(http, url, archive, progress, ct);
         try
         {
-            if (asset.EndsWith(".zip"))
+            if (archive.EndsWith(".zip.part"))
             {
-                ZipFile.ExtractToDirectory(archive, Root, overwriteFiles: true);
+                ZipFile.ExtractToDirectory(archive, root, overwriteFiles: true);
             }
             else
             {
                 await using var fs = File.OpenRead(archive);
                 await using var gz = new GZipStream(fs, CompressionMode.Decompress);
-                await System.Formats.Tar.TarFile.ExtractToDirectoryAsync(gz, Root,
+                await System.Formats.Tar.TarFile.ExtractToDirectoryAsync(gz, root,
                     overwriteFiles: true, ct);
             }
         }
@@ -97,15 +113,6 @@ public sealed class PiperTts : ITtsEngine
             // resumes it.
             File.Delete(archive);
         }
-
-        string? exe = FindExe();
-        if (exe == null)
-            throw new InvalidDataException("The Piper download didn't contain the program.");
-        // Sets the mode to exactly owner read, write and execute, which clears any group and other
-        // bits.
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite |
-                UnixFileMode.UserExecute);
     }
 
     internal static async Task Download(HttpClient http, string url, string path,

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -107,20 +106,8 @@ public static class WhisperLocal
             string asset = ProgramAsset() ?? throw new PlatformNotSupportedException(ManualInstallHint);
             Directory.CreateDirectory(Root);
             string archive = Path.Combine(Root, asset + ".part");
-            await PiperTts.Download(http, Base(ReleaseBase) + asset, archive,
+            await PiperTts.DownloadAndExtract(http, Base(ReleaseBase) + asset, archive, Root,
                 new Percent(p => progress.Report($"Downloading whisper.cpp… {p}%")), ct);
-            try
-            {
-                if (asset.EndsWith(".zip"))
-                    ZipFile.ExtractToDirectory(archive, Root, overwriteFiles: true);
-                else
-                {
-                    await using var fs = File.OpenRead(archive);
-                    await using var gz = new GZipStream(fs, CompressionMode.Decompress);
-                    await System.Formats.Tar.TarFile.ExtractToDirectoryAsync(gz, Root, overwriteFiles: true, ct);
-                }
-            }
-            finally { File.Delete(archive); }
             string exe = FindCli() ?? throw new InvalidDataException("The whisper.cpp download didn't contain whisper-cli.");
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
