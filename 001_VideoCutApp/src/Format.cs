@@ -18,7 +18,7 @@ public static class Format
         var minutes = (int)(t / 60);
         var seconds = t - minutes * 60;
         if (!ShowFrames)
-            return FormattableString.Invariant($"{minutes}:{Math.Floor(seconds * 100) / 100:00.00}");
+            return FormattableString.Invariant($"{minutes}:{Math.Floor(seconds * 100 + 1e-6) / 100:00.00}");
         var frames = (int)Math.Round(t * fps);
         var perSecond = (int)Math.Round(fps);
         return $"{frames / perSecond / 60}:{frames / perSecond % 60:00}:{frames % perSecond:00}";
