@@ -36,8 +36,6 @@ public partial class EditorView : UserControl {
         ChatList.ItemTemplate = new FuncDataTemplate<ChatItem>((_, _) => BuildChatMessage());
         ClipIdeaList.ItemTemplate = new FuncDataTemplate<ClipIdeaItem>((_, _) => ItemTemplates.BuildStepCard());
         TitleList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildLogLine());
-        // Tunnel routing lets this handler see keys before a focused child control consumes them.
-        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         Timeline.ScrollChanged += SyncScrollBar;
         TimelineScroll.Scroll += (_, _) => {
             if (_syncingScroll) {
@@ -112,6 +110,10 @@ public partial class EditorView : UserControl {
 
     protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e) {
         base.OnAttachedToVisualTree(e);
+        // Tunnel routing lets this handler see keys before a focused child control consumes them.
+        // It sits on the window, so shortcuts still arrive when focus has gone nowhere (a button
+        // that disabled itself while its job ran).
+        (e.Root as InputElement)?.AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         // Taking focus lets keyboard shortcuts work without a click first.
         Focus();
         SyncScrollBar();
@@ -119,6 +121,7 @@ public partial class EditorView : UserControl {
 
     protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e) {
         base.OnDetachedFromVisualTree(e);
+        (e.Root as InputElement)?.RemoveHandler(KeyDownEvent, OnKeyDown);
         // The studio window does not outlive this view.
         _studioWindow?.Close();
     }
