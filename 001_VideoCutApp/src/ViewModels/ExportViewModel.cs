@@ -227,15 +227,15 @@ public partial class ExportViewModel : ObservableObject
                 if (target is not null) target.State = "Done";
             }
             IsDone = true;
-            // Points OutputPath at the last file written, so Show in Folder and the remembered
-            // folder refer to real output. In a batch that file is inside BatchFolder.
-            OutputPath = jobs[^1].options.OutputPath;
-            Status = jobs.Count == 1
+            // Show in Folder and the remembered folder refer to real output: in a batch that is
+            // BatchFolder. OutputPath keeps the single file's path, so a later single export never
+            // writes over a batch file under another format's name.
+            Status = !IsBatch
                 ? $"Exported in {Format.Duration((DateTime.UtcNow - started).TotalSeconds)} → {OutputPath}"
                 : $"Exported {jobs.Count} files in {Format.Duration((DateTime.UtcNow - started).TotalSeconds)} → {BatchFolder}";
             // The folder is remembered only after a successful export, not after a cancel or a
             // failure.
-            _editor.Services.Settings.LastExportDir = Path.GetDirectoryName(OutputPath);
+            _editor.Services.Settings.LastExportDir = IsBatch ? BatchFolder : Path.GetDirectoryName(OutputPath);
             _editor.Services.SaveSettings();
         }
         catch (OperationCanceledException)
@@ -273,7 +273,7 @@ public partial class ExportViewModel : ObservableObject
     [RelayCommand]
     private void ShowInFolder()
     {
-        Dialogs.RevealInFileManager(OutputPath);
+        Dialogs.RevealInFileManager(IsBatch ? BatchFolder : OutputPath);
     }
 
     public event Action? CloseRequested;

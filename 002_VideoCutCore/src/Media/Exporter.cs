@@ -188,13 +188,14 @@ public static class Exporter
         }
         // Windows where some clip is animating: their interiors cannot be cut.
         var windows = p.Tracks.SelectMany(t => t.Clips.SelectMany(c => Effects.AnimatedWindows(t, c))).ToList();
-        // Candidates are clip edges and the timeline end, snapped to frames. Zero and points
-        // inside an animated window are dropped, but the timeline end is always kept.
-        var cuts = clips.SelectMany(c => new[] { c.Start, c.End }).Append(total)
+        // Candidates are clip edges snapped to frames, and the timeline end as it is (snapped, it
+        // can fall a sliver short of the end and leave the loop below without a cut). Zero, edges
+        // within half a frame of the end and points inside an animated window are dropped.
+        var cuts = clips.SelectMany(c => new[] { c.Start, c.End })
             .Select(t => p.SnapToFrame(t)).Distinct()
-            .Where(t => t > 0 && t <= total + 1e-9)
-            .Where(t => t >= total - 1e-9 || !windows.Any(w => t > w.Begin + 1e-9 && t < w.End - 1e-9))
-            .OrderBy(t => t).ToList();
+            .Where(t => t > 0 && t < total - 0.5 / p.Fps)
+            .Where(t => !windows.Any(w => t > w.Begin + 1e-9 && t < w.End - 1e-9))
+            .Append(total).OrderBy(t => t).ToList();
         // Clips that only touch a boundary do not count as active.
         int active(double a, double b) => clips.Count(c => c.Start < b - 1e-9 && c.End > a + 1e-9);
         var chunks = new List<(double, double)>();
