@@ -254,6 +254,27 @@ public class EditorJobsTests
     }
 
     [AvaloniaFact]
+    public async Task VolumeAndMuteChangeTheExportedSound()
+    {
+        using var services = AppServices.Create();
+        using var editor = Editor(services);
+        await AddAsync(editor, TestMedia.Speech(Words), 0);
+        var inspector = editor.SelectedClip!;
+        var wav = Path.Combine(TestMedia.Dir, "inspector.wav");
+        async Task<double?> Loudness()
+        {
+            await Exporter.ExportAsync(editor.Project, new ExportOptions(wav, 320, 240) { Format = ExportFormat.Wav });
+            return await Analysis.MeasureLoudnessAsync(wav, 0, 30);
+        }
+
+        var full = await Loudness();
+        inspector.VolumePercent = 50;
+        Assert.Equal(full!.Value - 6, (await Loudness())!.Value, 0);
+        inspector.Muted = true;
+        Assert.Null(await Loudness());
+    }
+
+    [AvaloniaFact]
     public async Task SpeedChangeKeepsTheSourceOutPointUntilTheNextClipStopsIt()
     {
         using var services = AppServices.Create();
