@@ -230,8 +230,8 @@ public partial class ExportViewModel : ObservableObject
             // Show in Folder and the remembered folder refer to real output: in a batch that is
             // BatchFolder. OutputPath keeps the single file's path, so a later single export never
             // writes over a batch file under another format's name.
-            Status = !IsBatch
-                ? $"Exported in {Format.Duration((DateTime.UtcNow - started).TotalSeconds)} → {OutputPath}"
+            Status = jobs.Count == 1
+                ? $"Exported in {Format.Duration((DateTime.UtcNow - started).TotalSeconds)} → {jobs[0].options.OutputPath}"
                 : $"Exported {jobs.Count} files in {Format.Duration((DateTime.UtcNow - started).TotalSeconds)} → {BatchFolder}";
             // The folder is remembered only after a successful export, not after a cancel or a
             // failure.
