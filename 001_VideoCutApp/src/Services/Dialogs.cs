@@ -36,14 +36,7 @@ public static class Dialogs
 
     private static Task<bool> ShowAsync(string title, string message, string ok, string? cancel, bool danger)
     {
-        var window = new Window
-        {
-            Title = title,
-            Width = 440,
-            SizeToContent = SizeToContent.Height,
-            CanResize = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-        };
+        var window = DialogWindow(title, 440);
         var okButton = new Button { Content = ok, IsDefault = true };
         okButton.Classes.Add(danger ? "danger" : "primary");
         okButton.Click += (_, _) => window.Close(true);
@@ -68,14 +61,7 @@ public static class Dialogs
     public static async Task<string?> PromptAsync(string title, string text)
     {
         var box = new TextBox { Text = text };
-        var window = new Window
-        {
-            Title = title,
-            Width = 400,
-            SizeToContent = SizeToContent.Height,
-            CanResize = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-        };
+        var window = DialogWindow(title, 400);
         var ok = new Button { Content = "OK", IsDefault = true };
         ok.Classes.Add("primary");
         ok.Click += (_, _) => window.Close(box.Text);
@@ -94,6 +80,15 @@ public static class Dialogs
         window.Opened += (_, _) => { box.Focus(); box.SelectAll(); };
         return await window.ShowDialog<string?>(Owner);
     }
+
+    private static Window DialogWindow(string title, double width) => new()
+    {
+        Title = title,
+        Width = width,
+        SizeToContent = SizeToContent.Height,
+        CanResize = false,
+        WindowStartupLocation = WindowStartupLocation.CenterOwner,
+    };
 
     private static async Task<IStorageFolder?> FolderAsync(string? dir) =>
         dir != null && Directory.Exists(dir) ? await Owner.StorageProvider.TryGetFolderFromPathAsync(dir) : null;
