@@ -179,13 +179,8 @@ public sealed class VideoAgent
 
         try
         {
-            if (tool.Kind == AgentToolKind.Costly &&
-                !await _host.ConfirmAsync("Allow the AI agent?",
-                    $"The AI agent wants to run {tool.Name}:\n{Describe(args)}\n\n{tool.Description}"))
-            {
-                onEvent(new AgentToolFinished(call.Id, tool.Name, false, "You declined"));
-                return Error("The user declined this step. Don't run it again unless they ask.");
-            }
+            // Costly tools ask the user themselves, with the price or the file (the host's
+            // generate and export), and a refusal comes back as an error below.
             var node = await tool.Run(args, ct);
             var summary = node is JsonObject o && o["summary"] is JsonValue s && s.TryGetValue<string>(out var text) ? text : "done";
             onEvent(new AgentToolFinished(call.Id, tool.Name, true, summary));
