@@ -411,7 +411,8 @@ public partial class StudioViewModel : AiToolViewModel
         .OrderBy(m => QuataRelClient.EstimateVideoCost(m, "480p", 5) ?? double.MaxValue)
         .FirstOrDefault() ?? VideoModel;
 
-    public string SoundCostText => QuataRelClient.EstimateVideoCost(SoundModel, "480p", SoundSeconds) is { } cost
+    public string SoundCostText => QuataRelClient.EstimateVideoCost(SoundModel, "480p",
+            Math.Clamp(SoundSeconds, VideoModelSpec.For(SoundModel).MinSeconds, VideoModelSpec.For(SoundModel).MaxSeconds)) is { } cost
         ? $"About ${cost.ToString("0.00", CultureInfo.InvariantCulture)} with {SoundModel} at 480p (the picture is thrown away)" : "";
 
     [RelayCommand]

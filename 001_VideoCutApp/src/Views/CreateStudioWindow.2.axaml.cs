@@ -24,14 +24,16 @@ public partial class CreateStudioWindow : Window
 
     /// <summary>
     /// Row controls get the item as DataContext, so commands are looked up on the nearest ancestor
-    /// Window's DataContext instead.
+    /// Window's DataContext instead. The logical tree is searched, because a card's menu opens in a
+    /// popup whose visual tree has no Window above it.
     /// </summary>
     private static Binding WindowCommand(string command) =>
         new($"DataContext.{command}")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
-                AncestorType = typeof(Window)
+                AncestorType = typeof(Window),
+                Tree = TreeType.Logical
             }
         };
 

@@ -133,7 +133,9 @@ public partial class CreateStudioWindow : Window
             info.Classes.Add("muted");
             info.TextWrapping = TextWrapping.Wrap;
             var dateRun = new Run();
-            dateRun.Bind(Run.TextProperty, new Binding("Created") { StringFormat = "{0:d MMM, HH:mm}" });
+            // Run.Text binds both ways by default; one way keeps the shown text from being parsed
+            // back into Created.
+            dateRun.Bind(Run.TextProperty, new Binding("Created") { StringFormat = "{0:d MMM, HH:mm}", Mode = BindingMode.OneWay });
             info.Inlines!.Add(dateRun);
             info.Inlines.Add(new Run { Text = " · " });
             var detailRun = new Run();
