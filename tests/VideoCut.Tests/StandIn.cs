@@ -62,7 +62,7 @@ public class StandIn : IDisposable
         throw new DirectoryNotFoundException("stubs/ not found above " + AppContext.BaseDirectory);
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         try { _process.Kill(true); _process.WaitForExit(); } catch (InvalidOperationException) { }
         _process.Dispose();
@@ -73,4 +73,20 @@ public sealed class AiBackendStandIn() : StandIn("ai-backend/server.py");
 
 public sealed class DownloadHostStandIn() : StandIn("downloads/host.py");
 
-public sealed class QuataRelStandIn() : StandIn("quatarel/server.py");
+/// <summary>The QuataRel stand-in, with VIDEOCUT_QUATAREL_URL pointing the app's client at it while it runs.</summary>
+public sealed class QuataRelStandIn : StandIn
+{
+    public const string Collection = "QuataRel stand-in";
+
+    public QuataRelStandIn() : base("quatarel/server.py") =>
+        Environment.SetEnvironmentVariable("VIDEOCUT_QUATAREL_URL", Url + "/v1");
+
+    public override void Dispose()
+    {
+        Environment.SetEnvironmentVariable("VIDEOCUT_QUATAREL_URL", null);
+        base.Dispose();
+    }
+}
+
+[CollectionDefinition(QuataRelStandIn.Collection)]
+public sealed class QuataRelStandInCollection : ICollectionFixture<QuataRelStandIn>;

@@ -3,6 +3,9 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(VideoCut.Tests.TestSetup))]
+// The tests share one settings file, the stand-ins' environment variables and the local Whisper
+// and Piper folders, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VideoCut.Tests;
 
