@@ -22,7 +22,6 @@ public partial class StudioViewModel : AiToolViewModel
         // them.
         if (available.Count == 0) return;
         _availableModels = available;
-        var settings = _editor.Services.Settings;
 
         // Live video pricing from the model catalog is preferred over the shipped estimates.
         foreach (var m in available.Where(m => m.VideoPricePerMillion.Count > 0))
@@ -30,22 +29,9 @@ public partial class StudioViewModel : AiToolViewModel
         foreach (var m in available.Where(m => m.Image is not null))
             ImageSpecs[m.Id] = m.Image!;
 
-        // Marks the index changes made by Pick as a restore rather than a user pick. The finally
-        // clears it even if a Pick throws.
-        _restoringModels = true;
-        try
-        {
-            Pick(ChatModels, "chat", QuataRelClient.ChatModels, settings.ChatModel, i => ChatModelIndex = i);
-            Pick(ImageModels, "image", QuataRelClient.ImageModels, settings.ImageModel, i => ImageModelIndex = i);
-            Pick(VideoModels, "video", QuataRelClient.VideoModels, settings.VideoModel, i => VideoModelIndex = i);
-        }
-        finally { _restoringModels = false; }
-        // The model lists just changed, so availability flags and the dependent option lists are
-        // recomputed afterwards.
-        HasImageModels = ImageModels.Count > 0;
-        HasVideoModels = VideoModels.Count > 0;
-        UpdateResolutions();
-        UpdateVideoOptions();
+        // The model lists are refilled with the saved picks, which also recomputes the
+        // availability flags and the dependent option lists.
+        LoadModels();
         UpdateImageOptions();
         OnPropertyChanged(nameof(CanGenerateImages));
         OnPropertyChanged(nameof(CanGenerateVideo));

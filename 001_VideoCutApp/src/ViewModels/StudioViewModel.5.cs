@@ -89,7 +89,8 @@ public partial class StudioViewModel : AiToolViewModel
     private void LoadModels()
     {
         var settings = _editor.Services.Settings;
-        // The index changes made here restore picks; SaveModels must not store them as new ones.
+        // Marks the index changes made by Pick as a restore rather than a user pick. The finally
+        // clears it even if a Pick throws.
         _restoringModels = true;
         try
         {
