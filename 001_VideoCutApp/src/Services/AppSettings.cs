@@ -1,4 +1,4 @@
-using VideoCut.Core;
+using VideoCut.Core.Ai;
 
 namespace VideoCut.App.Services;
 
@@ -9,7 +9,7 @@ public sealed class AppSettings
     public double Volume { get; set; } = 1;
     public string? LastImportDir { get; set; }
     public string? LastExportDir { get; set; }
-    public string AiBackendUrl { get; set; } = AppInfo.Env("AI_BACKEND_URL") ?? "http://localhost:8420";
+    public string AiBackendUrl { get; set; } = AiBackendClient.DefaultBaseUrl;
     public string? ChatModel { get; set; }
     public string? ImageModel { get; set; }
     public string? VideoModel { get; set; }

@@ -25,9 +25,12 @@ public sealed class AiBackendClient : IDisposable
 
     public Uri BaseUrl { get; }
 
+    /// <summary>Where the backend is looked for when no address is given: AI_BACKEND_URL, else this machine.</summary>
+    public static string DefaultBaseUrl => AppInfo.Env("AI_BACKEND_URL") ?? "http://localhost:8420";
+
     public AiBackendClient(string? baseUrl = null)
     {
-        BaseUrl = new Uri((baseUrl ?? AppInfo.Env("AI_BACKEND_URL") ?? "http://localhost:8420").TrimEnd('/') + "/");
+        BaseUrl = new Uri((baseUrl ?? DefaultBaseUrl).TrimEnd('/') + "/");
         // One long timeout is shared by every request; only the health probe shortens it.
         _http = new HttpClient { BaseAddress = BaseUrl, Timeout = TimeSpan.FromMinutes(10) };
     }
