@@ -200,6 +200,8 @@ public partial class AiPanelViewModel : ObservableObject, IDisposable
         BackendOnline = health != null;
         // Let the other models know (the speech resolution checks the backend).
         _editor.Services.BackendOnline = BackendOnline;
+        // The backend's voices are listed only while it is online. Voice is null while the editor is still being built.
+        _editor.Voice?.RefreshVoices();
         RefreshSpeech();
         BackendStatus = health == null
             ? "Transcribing, Match and filler-word removal need speech recognition. It is free, runs on this PC and uploads nothing."

@@ -49,6 +49,20 @@ public class AudioTabSpeechTests(AiBackendStandIn backend) : IClassFixture<AiBac
     }
 
     [AvaloniaFact]
+    public async Task ANewEditorListsTheBackendsVoicesOnceItsCheckFindsTheBackend()
+    {
+        var services = AppServices.Create();
+        services.SetAiBackendUrl(backend.Url);
+        var editor = new EditorViewModel(services, services.Store.Create("Voices"), () => { });
+        for (var i = 0; i < 100 && !editor.Ai.BackendOnline; i++) await Task.Delay(50);
+        Assert.Contains(editor.Voice.ReadyVoices, v => v.Id.StartsWith("backend:"));
+
+        editor.Ai.BackendUrl = Nobody;
+        await editor.Ai.CheckBackendCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(editor.Voice.ReadyVoices, v => v.Engine == "backend");
+    }
+
+    [AvaloniaFact]
     public async Task TranscribesThroughTheBackendAndReusesTheDiskCacheOnceItIsGone()
     {
         var editor = await Editor(backend.Url, Speech);
