@@ -39,7 +39,7 @@ public static class TestMedia
 
     public static async Task<MediaAsset> ProbeAsync(string path) => await MediaProbe.ProbeAsync(path);
 
-    private static string Make(string file, string[] args)
+    public static string Make(string file, string[] args)
     {
         lock (Made)
         {

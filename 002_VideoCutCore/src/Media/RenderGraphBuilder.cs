@@ -99,10 +99,12 @@ public static class RenderGraphBuilder
 
                 var f = new StringBuilder(source);
                 // 1. trim/speed — stretch BEFORE anything else so every filter sees timeline time.
+                //    The input seek puts the in point at 0, so a source frame off that grid keeps its
+                //    offset, and fps repeats the first frame back to 0.
                 f.Append(Math.Abs(c.Speed - 1) < 1e-6 || media.Kind == MediaKind.Image
-                    ? "setpts=PTS-STARTPTS"
-                    : "setpts=(PTS-STARTPTS)/" + I(c.Speed));
-                f.Append($",fps={I(p.Fps)}");
+                    ? "setpts=PTS"
+                    : "setpts=PTS/" + I(c.Speed));
+                f.Append($",fps={I(p.Fps)}:start_time=0");
                 // 1.5 freeze-frame: timeline time past the media end repeats the last frame.
                 if (trailExt > 0)
                     f.Append($",tpad=stop_mode=clone:stop_duration={I(need)}" +

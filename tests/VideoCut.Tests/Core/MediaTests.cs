@@ -1,3 +1,4 @@
+using SkiaSharp;
 using VideoCut.Core.Editing;
 using VideoCut.Core.Media;
 using VideoCut.Core.Model;
@@ -95,5 +96,22 @@ public class MediaTests
 
         var result = await MediaProbe.ProbeAsync(png);
         Assert.Equal((MediaKind.Image, 320, 180), (result.Kind, result.Width, result.Height));
+    }
+
+    [Fact]
+    public async Task LastTimelineFrameOfA24FpsClipShowsTheClip()
+    {
+        var bars = await TestMedia.ProbeAsync(TestMedia.Make("bars24.mp4",
+            ["-f", "lavfi", "-i", "smptebars=d=5:s=320x240:r=24", "-c:v", "libx264", "-pix_fmt", "yuv420p"]));
+        var p = new Project { Width = 320, Height = 240, Fps = 30 };
+        p.Media.Add(bars);
+        var clip = TimelineOps.AddMediaClip(p, bars, 0);
+        var png = Path.Combine(TestMedia.Dir, "last-frame.png");
+
+        // The still frame renders from a slice two seconds earlier, so the clip is cut off its 24 fps grid.
+        await Exporter.ExportFrameAsync(p, clip.End - 1.0 / p.Fps, png, 320, 240);
+
+        using var frame = SKBitmap.Decode(png);
+        Assert.True(frame.GetPixel(20, 60).Red > 100, "the frame is black");
     }
 }
