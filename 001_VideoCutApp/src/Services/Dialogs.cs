@@ -9,7 +9,7 @@ using VideoCut.Core.Media;
 namespace VideoCut.App.Services;
 
 /// <summary>
-/// Message boxes, file pickers, the clipboard and the browser, all owned by the main window.
+/// Message boxes, file pickers, the clipboard and the browser, each owned by the window the user is working in.
 /// </summary>
 public static class Dialogs
 {
@@ -23,8 +23,12 @@ public static class Dialogs
         Patterns = [.. MediaProbe.SupportedExtensions.Select(e => "*" + e)],
     };
 
+    private static IClassicDesktopStyleApplicationLifetime? Desktop =>
+        Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+
+    // The window the user is working in (the studio when it asks), else the main window.
     private static Window Owner =>
-        (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow
+        Desktop?.Windows.FirstOrDefault(w => w.IsActive) ?? Desktop?.MainWindow
         ?? throw new InvalidOperationException("The main window is not open.");
 
     public static async Task AlertAsync(string title, string message) =>
@@ -48,6 +52,8 @@ public static class Dialogs
             buttons.Children.Add(cancelButton);
         }
         buttons.Children.Add(okButton);
+        // Keyboard focus moves into the dialog, so Return and Escape reach it and not the window behind.
+        window.Opened += (_, _) => okButton.Focus();
         window.Content = new StackPanel
         {
             Margin = new Thickness(20),

@@ -159,6 +159,8 @@ public partial class StudioViewModel : AiToolViewModel
         if (string.IsNullOrWhiteSpace(ApiKeyInput)) { Error("Paste your quatarel.cloud key first."); return; }
         _editor.Services.SetQuataRelKey(ApiKeyInput);
         ApiKeyInput = "";
+        // An earlier refusal no longer applies.
+        Message = "";
     }
 
     /// <summary>
