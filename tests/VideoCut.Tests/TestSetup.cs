@@ -3,6 +3,9 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(VideoCut.Tests.TestSetup))]
+// One application and dispatcher for the run: the editor's background work (thumbnails, preview
+// frames) may post to the dispatcher after its test has ended, which a per-test reset can't take.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 // The tests share one settings file, the stand-ins' environment variables and the local Whisper
 // and Piper folders, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
