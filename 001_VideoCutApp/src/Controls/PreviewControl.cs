@@ -163,9 +163,9 @@ public sealed class PreviewControl : Control
 
         // 1) Grabbing the scale handle of the already-selected clip takes priority.
         // 2) Clicking that clip's own rectangle also (re)selects it, so a layer drawn over the
-        //    selected one doesn't take the click away from it.
+        //    selected one doesn't take the click away from it. A clip on a hidden track is neither.
         var selected = _editor.SelectedClip;
-        if (selected is not null && _editor.Project.FindClip(selected.Id) is { Clip: var sc }
+        if (selected is not null && _editor.Project.FindClip(selected.Id) is { Clip: var sc, Track.Hidden: false }
                                   && sc.Contains(_editor.Playhead)
                                   && ClipViewRect(sc) is { } r)
         {

@@ -140,7 +140,8 @@ public partial class ExportViewModel : ObservableObject
         var quality = (ExportQuality)QualityIndex;
         if (!IsBatch)
         {
-            var (w, h) = Exporter.SizeFor(_snapshot, Exporter.ResolutionPresets[ResolutionIndex].ShortSide);
+            // Floored at 0 like SizeText, since a combo box with no selection reports -1.
+            var (w, h) = Exporter.SizeFor(_snapshot, Exporter.ResolutionPresets[Math.Max(0, ResolutionIndex)].ShortSide);
             return new List<(BatchTarget?, ExportOptions)>
             {
                 (null, new ExportOptions(OutputPath, w, h, quality)

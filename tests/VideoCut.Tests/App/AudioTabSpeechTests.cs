@@ -1,6 +1,7 @@
 using Avalonia.Headless.XUnit;
 using VideoCut.App.Services;
 using VideoCut.App.ViewModels;
+using VideoCut.Core.Editing;
 using VideoCut.Core.Model;
 using VideoCut.Core.Speech;
 using VideoCut.Core.Storage;
@@ -133,13 +134,16 @@ public class AudioTabSpeechTests(AiBackendStandIn backend) : IClassFixture<AiBac
         await ai.TranscribeCommand.ExecuteAsync(null);
         ai.Words.Single(w => w.Text == "ah").IsSelected = true;
         ai.CutSelectedWordsCommand.Execute(null);
+        // A title on another track covers the start of the speech.
+        editor.Edit("Title", p => TimelineOps.AddTextClip(p, 0, "Title"));
 
         ai.AddCaptionsCommand.Execute(null);
 
         var captions = editor.Project.Tracks.Single(t => t.Name == "Captions");
         Assert.Equal(TrackKind.Text, captions.Kind);
         Assert.All(ai.TimelineWords(), w => Assert.Contains(captions.Clips, c => c.Start <= w.Start + 0.01 && w.Start < c.End));
-        Assert.Contains(captions.Clips, c => c.Text == "wood the walk");
+        var wood = ai.TimelineWords().Single(w => w.Text == "wood").Start;
+        Assert.Contains(captions.Clips, c => c.Text == "wood the walk" && Math.Abs(c.Start - wood) < 0.01);
     }
 
     [AvaloniaFact]

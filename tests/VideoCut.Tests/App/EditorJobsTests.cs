@@ -141,6 +141,30 @@ public class EditorJobsTests
     }
 
     [AvaloniaFact]
+    public async Task DraggingInThePreviewMovesTheVisibleLayerUnderThePointer()
+    {
+        using var services = AppServices.Create();
+        using var editor = Editor(services);
+        var video = await AddAsync(editor, TestMedia.Video(), 0);
+        editor.Edit("Title", p => TimelineOps.AddTextClip(p, 0, "Title"));
+        var text = editor.Project.Tracks.First(t => t.Kind == TrackKind.Text);
+        var window = new Window { Width = 640, Height = 360, Content = new PreviewControl { DataContext = editor } };
+        window.Show();
+
+        // The selected title's track is hidden, so a drag over it takes the picture beneath.
+        editor.Select(text.Clips[0].Id);
+        editor.ToggleTrack(text.Id, "hide");
+        window.MouseDown(new(320, 180), MouseButton.Left);
+        window.MouseMove(new(360, 180));
+        window.MouseUp(new(360, 180), MouseButton.Left);
+
+        Assert.Equal(video.Id, editor.SelectedClip!.Id);
+        Assert.True(Live(editor, video.Id).X > 100);
+        Assert.Equal(0, Live(editor, text.Clips[0].Id).X);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void EditsMadeByTheAssistantBetweenBeginAndEndUndoAsOne()
     {
         using var services = AppServices.Create();

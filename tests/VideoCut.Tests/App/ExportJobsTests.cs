@@ -79,7 +79,8 @@ public class ExportJobsTests
     {
         using var services = AppServices.Create();
         using var editor = await EditorAsync(services);
-        var export = new ExportViewModel(editor) { OutputPath = Path.Combine(NewDir(), "movie.mp4") };
+        // A size combo box with no selection reports -1.
+        var export = new ExportViewModel(editor) { OutputPath = Path.Combine(NewDir(), "movie.mp4"), ResolutionIndex = -1 };
 
         export.FormatIndex = 1;
         Assert.False(export.IsVideo);
