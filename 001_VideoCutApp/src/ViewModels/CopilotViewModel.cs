@@ -28,7 +28,7 @@ public partial class CopilotViewModel : AiToolViewModel
         // remove or clear for bindings to update.
         Messages.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasMessages));
         // A changed QuataRel means the agent is rebuilt with the new client.
-        editor.Services.QuataRelChanged += () => _agent = null;
+        editor.Services.QuataRelChanged += DropAgent;
 
         // The quick-action cards, grouped by category.
         QuickGroups = QuickActions.All.Select(a => new QuickActionItem { Action = a })
@@ -44,6 +44,8 @@ public partial class CopilotViewModel : AiToolViewModel
 
     private readonly EditorViewModel _editor;
     private VideoAgent? _agent;
+
+    private void DropAgent() => _agent = null;
 
     /// <summary>The free-form chat, agent-first, with the toggle back to review-first.</summary>
     public string ModeDescription => AgentMode
@@ -183,19 +185,20 @@ public partial class CopilotViewModel : AiToolViewModel
         Messages.Add(reply);
         // The agent is created on first use and again after QuataRelChanged sets it to null. Its
         // model is reassigned on every run, so a model switch between runs takes effect.
-        _agent ??= new VideoAgent(Client, AgentHost, _editor.Studio.ChatModel);
-        _agent.Model = _editor.Studio.ChatModel;
+        // The run keeps its own agent, since a QuataRelChanged during the run clears the field.
+        var agent = _agent ??= new VideoAgent(Client, AgentHost, _editor.Studio.ChatModel);
+        agent.Model = _editor.Studio.ChatModel;
         // The agent's counters add up across runs, so the footer shows the difference. For
         // example, 1,200+300 tokens before and 2,000+500 after gives 1,000 tokens.
-        var tokensBefore = (_agent.PromptTokens, _agent.CompletionTokens);
-        var costBefore = _agent.CostUsd;
+        var tokensBefore = (agent.PromptTokens, agent.CompletionTokens);
+        var costBefore = agent.CostUsd;
         var steps = 0;
         // Every tool edit between BeginGesture and EndGesture becomes one undo step. EndGesture
         // sits in finally so the gesture is closed on success, cancel and error.
         _editor.BeginGesture("AI agent");
         try
         {
-            var summary = await _agent.RunAsync(request, e =>
+            var summary = await agent.RunAsync(request, e =>
             {
                 switch (e)
                 {
@@ -219,7 +222,7 @@ public partial class CopilotViewModel : AiToolViewModel
                             open.Result = result;
                         }
                         else
-                            reply.Steps.Add(new AgentStepItem { CallId = id, Title = ToolTitle(tool), State = "failed", Result = result });
+                            reply.Steps.Add(new AgentStepItem { CallId = id, Title = ToolTitle(tool), State = ok ? "ok" : "failed", Result = result });
                         break;
                 }
             }, ct);
@@ -245,8 +248,8 @@ public partial class CopilotViewModel : AiToolViewModel
             // so none stays running.
             foreach (var s in reply.Steps.Where(x => x.IsRunning)) s.State = "failed";
             // What this run cost.
-            var used = (_agent.PromptTokens - tokensBefore.Item1) + (_agent.CompletionTokens - tokensBefore.Item2);
-            var dollars = _agent.CostUsd - costBefore;
+            var used = (agent.PromptTokens - tokensBefore.Item1) + (agent.CompletionTokens - tokensBefore.Item2);
+            var dollars = agent.CostUsd - costBefore;
             reply.Footer = $"{steps} tool call(s) · {used:N0} tokens · ≈${dollars:0.000} · undo with Ctrl+Z";
         }
     });
@@ -442,8 +445,10 @@ public partial class CopilotViewModel : AiToolViewModel
 
     public override void Dispose()
     {
-        // Unsubscribes so the editor stops calling into this view model after it is disposed.
+        // Unsubscribes so the editor and the services stop calling into this view model after it
+        // is disposed.
         _editor.ProjectChanged -= RefreshQuickActions;
+        _editor.Services.QuataRelChanged -= DropAgent;
         base.Dispose();
     }
 }

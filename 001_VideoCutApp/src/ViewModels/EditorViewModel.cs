@@ -1085,6 +1085,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         // disposal.
         _disposed = true;
         _playTimer.Stop();
+        _services.Audio.Started -= OnAudioStarted;
         _stillCts?.Cancel();
         _engine.Dispose();
         Ai.Dispose();

@@ -315,9 +315,9 @@ public partial class StudioViewModel : AiToolViewModel
                 if (item.UseImage)
                 {
                     WorkingText = $"Scene {i + 1}/{todo.Count}: picture…";
-                    string ipath = GeneratedPath("scene-image", ".png");
                     var img = await Client.GenerateImageAsync(ImageModel,
                         $"Cinematic still for a YouTube video, {Ratio}: {item.Visual}", Ratio, ct: ct);
+                    string ipath = GeneratedPath("scene-image", img.Extension);
                     await File.WriteAllBytesAsync(ipath, img.Bytes, ct);
                     Record("image", ipath, item.Visual, ImageModel, $"scene {item.Number}");
                     // The picture becomes the scene's first frame, sent as a data URL along with

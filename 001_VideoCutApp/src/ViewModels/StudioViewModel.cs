@@ -474,21 +474,24 @@ public partial class StudioViewModel : AiToolViewModel
     {
         var refs = IsImageMode ? InputImages : RefImages;
         var limit = IsImageMode ? CurrentImageSpec.MaxInputImages : VideoSpec.MaxRefImages;
-        foreach (var path in paths)
+        try
         {
-            // The limit is checked before each add. Pictures added before it was hit are kept, and
-            // the message is shown only once.
-            if (refs.Count >= limit)
+            foreach (var path in paths)
             {
-                Error($"This model takes up to {limit} picture(s).");
-                break;
+                // The limit is checked before each add. Pictures added before it was hit are kept, and
+                // the message is shown only once.
+                if (refs.Count >= limit)
+                {
+                    Error($"This model takes up to {limit} picture(s).");
+                    break;
+                }
+
+                refs.Add(await FileRefAsync(path));
             }
-
-            refs.Add(await FileRefAsync(path));
         }
-
-        // Runs once after the whole batch so labels, counts and prices refresh together.
-        RefsChanged();
+        // Runs once after the whole batch, also when a picture can't be read, so labels, counts
+        // and prices refresh together.
+        finally { RefsChanged(); }
     }
 
     [RelayCommand]
