@@ -72,8 +72,12 @@ public sealed class AiBackendClient : IDisposable
         // and must delete it.
         var wav = Path.Combine(Path.GetTempPath(), $"videocut-ai-{Guid.NewGuid():N}.wav");
         // Drops video and writes mono 16 kHz 16-bit PCM. The -y flag overwrites without prompting.
-        await FFmpeg.RunAsync(FFmpeg.FFmpegPath,
-            ["-v", "error", "-y", "-i", mediaPath, "-vn", "-ac", "1", "-ar", "16000", "-c:a", "pcm_s16le", wav], ct);
+        try
+        {
+            await FFmpeg.RunAsync(FFmpeg.FFmpegPath,
+                ["-v", "error", "-y", "-i", mediaPath, "-vn", "-ac", "1", "-ar", "16000", "-c:a", "pcm_s16le", wav], ct);
+        }
+        catch { TryDelete(wav); throw; }
         return wav;
     }
 
@@ -102,7 +106,7 @@ public sealed class AiBackendClient : IDisposable
             throw new AiBackendException(
                 $"Can't reach the AI backend at {BaseUrl}. The speech service isn't running on this PC; see the README section Transcription to set it up.", e);
         }
-        catch (TaskCanceledException e) when (!e.CancellationToken.IsCancellationRequested)
+        catch (TaskCanceledException e) when (e.InnerException is TimeoutException)
         {
             throw new AiBackendException("The AI backend timed out.", e);
         }
@@ -255,8 +259,8 @@ public sealed class AiBackendClient : IDisposable
                 actions.Add(new AiAction(type, target, prms));
             }
         var explanation = res.TryGetProperty("explanation", out var ex) ? (ex.GetString() ?? "") : "";
-        // Confidence is 0 when absent.
-        var confidence = res.TryGetProperty("confidence", out var cf) && cf.TryGetDouble(out var cv) ? cv : 0d;
+        // Confidence is 0 when absent or not a number.
+        var confidence = res.TryGetProperty("confidence", out var cf) && cf.ValueKind == JsonValueKind.Number && cf.TryGetDouble(out var cv) ? cv : 0d;
         return new AiCommandResult(actions, explanation, confidence);
     }
 

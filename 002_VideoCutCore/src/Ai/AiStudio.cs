@@ -287,6 +287,6 @@ public sealed class AiStudio
         string system = """You write YouTube titles and thumbnail ideas. Answer with JSON only: {"titles":["..."]} with 5 short, click-worthy but honest titles.""";
         // Uses a 20,000-character transcript cap instead of the default 60,000.
         var root = await AskJson(system, "Transcript:\n" + TranscriptText(transcript, 20_000), ct: ct);
-        return Items(root, "titles").Select(t => t.GetString() ?? "").Where(t => t.Length > 0).ToList();
+        return Items(root, "titles").Select(t => t.ValueKind == JsonValueKind.String ? t.GetString()! : "").Where(t => t.Length > 0).ToList();
     }
 }

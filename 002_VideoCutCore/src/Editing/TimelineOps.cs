@@ -62,13 +62,12 @@ public static class TimelineOps
         double duration = asset.Kind == MediaKind.Image || asset.Duration <= 0 ? DefaultImageDuration : asset.Duration;
         var clip = new Clip { MediaId = asset.Id, Name = asset.Name, Start = Math.Max(0, start), Duration = duration };
         var track = trackId is { } id ? p.FindTrack(id) : null;
-        // A requested track of the wrong kind is discarded and a compatible track or new one is
-        // chosen.
-        if (track != null && !Accepts(track, asset.Kind)) track = null;
+        // A requested track of the wrong kind, locked, or without room for the clip is discarded
+        // and a compatible track with room or a new one is chosen.
+        if (track != null && (!Accepts(track, asset.Kind) || track.Locked || !IsFree(track, clip.Start, duration))) track = null;
         track ??= p.Tracks.FirstOrDefault(t => Accepts(t, asset.Kind) && !t.Locked && IsFree(t, clip.Start, duration)) ??
                   AddTrack(p, TrackKindFor(asset.Kind));
-        // The chosen track may still be occupied at the start time, so the clip is moved to the
-        // nearest gap.
+        // The chosen track has room at the start time, so the nearest gap is the start itself.
         clip.Start = NearestFreeStart(track, clip.Start, duration);
         track.Clips.Add(clip);
         track.SortClips();
@@ -140,7 +139,10 @@ public static class TimelineOps
         // Speed 2 it is 8, so the head cannot extend before 8.
         double sourceStart = timed ? clip.Start - clip.InPoint / clip.Speed : 0;
         double minStart = track.Clips.Where(c => c.Id != clip.Id && c.End <= clip.Start + Eps).Select(c => c.End).DefaultIfEmpty(0).Max();
-        newStart = Math.Clamp(newStart, Math.Max(Math.Max(0, sourceStart), minStart), end - MinClipDuration);
+        double lo = Math.Max(Math.Max(0, sourceStart), minStart);
+        // A piece already shorter than MinClipDuration (a split near an edge) can't shrink, but
+        // its head can still move left.
+        newStart = Math.Clamp(newStart, lo, Math.Max(lo, Math.Max(clip.Start, end - MinClipDuration)));
         double delta = newStart - clip.Start;
         if (timed) clip.InPoint = Math.Max(0, clip.InPoint + delta * clip.Speed);
         clip.Start = newStart;
@@ -155,7 +157,9 @@ public static class TimelineOps
         // media, InPoint 4, Speed 2 the end is 5 + 16/2 = 13.
         double maxEnd = clip.Start + (MaxSourceDuration(p, clip) - (IsTimed(p, clip) ? clip.InPoint : 0)) / clip.Speed;
         double next = track.Clips.Where(c => c.Id != clip.Id && c.Start >= clip.End - Eps).Select(c => c.Start).DefaultIfEmpty(double.PositiveInfinity).Min();
-        newEnd = Math.Clamp(newEnd, clip.Start + MinClipDuration, Math.Min(maxEnd, next));
+        double hi = Math.Min(maxEnd, next);
+        // As in TrimStart, a piece shorter than MinClipDuration only grows.
+        newEnd = Math.Clamp(newEnd, Math.Min(hi, Math.Min(clip.End, clip.Start + MinClipDuration)), hi);
         clip.Duration = newEnd - clip.Start;
     }
 

@@ -61,7 +61,11 @@ public static class WaveformCache {
             if (peaks is null) return null;
             if (cache is not null) {
                 Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
-                await File.WriteAllBytesAsync(cache, peaks);
+                // Written under a name of its own and moved into place, so two computes of one path
+                // never write the same file and a reader never sees half of it.
+                var part = cache + "." + Guid.NewGuid().ToString("N");
+                await File.WriteAllBytesAsync(part, peaks);
+                File.Move(part, cache, true);
             }
             return new Waveform { Peaks = peaks };
         } catch {
@@ -100,7 +104,8 @@ public static class WaveformCache {
         // The trailing partial bucket is kept: 250 samples give 4 buckets.
         if (count > 0) peaks.Add(Bucket(peak));
         await proc.WaitForExitAsync();
-        // No decoded samples counts as silent, hence null.
-        return peaks.Count == 0 ? null : peaks.ToArray();
+        // No decoded samples counts as silent, hence null; a decoder that failed partway gives
+        // no envelope either.
+        return peaks.Count == 0 || proc.ExitCode != 0 ? null : peaks.ToArray();
     }
 }

@@ -155,10 +155,10 @@ public sealed class PreviewEngine : IDisposable
             // only taken while the clip is visible.
             bool visible = Effects.VisibleAt(track, clip, time);
             var f = visible ? prev!.FrameAt(src, 40) : null;
-            // Restart the decoder on a backward seek (f.Time is past src) or when too
-            // far behind (more than a second) — cheaper than decoding through the gap.
-            if (f != null && (src - f.Time > 1.0 * clip.Speed || f.Time - src > 0.5 * clip.Speed)
-                && !prev!.Ended)
+            // Restart the decoder on a backward seek (f.Time is past src), also after its stream
+            // ended, or when a running stream is too far behind (more than a second) — cheaper
+            // than decoding through the gap.
+            if (f != null && (src - f.Time > 1.0 * clip.Speed && !prev!.Ended || f.Time - src > 0.5 * clip.Speed))
             {
                 prev.Dispose();
                 var (tw, th) = DecodeSize(m);

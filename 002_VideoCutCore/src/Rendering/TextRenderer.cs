@@ -23,6 +23,7 @@ public static class TextRenderer
             {
                 return tf;
             }
+            tf?.Dispose();
         }
         return SKTypeface.FromFamilyName(null, style) ?? SKTypeface.Default;
     }

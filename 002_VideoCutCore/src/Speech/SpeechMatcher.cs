@@ -114,7 +114,7 @@ public sealed record MatchReport(
     /// <summary>
     /// Formats as minutes and seconds with hundredths: 125.5 gives "2:05.50".
     /// </summary>
-    private static string Fmt(double s) => $"{(int)(s / 60)}:{s % 60:00.00}";
+    private static string Fmt(double s) => $"{(int)(Math.Round(s, 2) / 60)}:{Math.Round(s, 2) % 60:00.00}";
 
     /// <summary>
     /// Text longer than 40 characters keeps its first 38, drops trailing spaces and gains an

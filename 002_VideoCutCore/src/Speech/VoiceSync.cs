@@ -176,13 +176,13 @@ public static class VoiceSync
         // occupying the track.
         track.Clips.Remove(clip);
 
-        // Stay on the same track when it is unlocked and the pieces fit there; otherwise use a
-        // synced voiceover track with room for them, or make one.
+        // Stay on the same track when it is unlocked and the pieces fit there; otherwise use an
+        // unlocked synced voiceover track with room for them, or make one.
         Track destination = track;
-        List<(double Start, double Length)> trial = Simulate(items, maxSpeedUp);
+        List<(double Start, double Length)> trial = Simulate(p, items, maxSpeedUp);
         if (track.Locked || trial.Any(x => !TimelineOps.IsFree(track, x.Start, x.Length)))
             destination = p.Tracks.FirstOrDefault(t =>
-                t.Name == "Voiceover (synced)" && t.Kind == TrackKind.Audio
+                t.Name == "Voiceover (synced)" && t.Kind == TrackKind.Audio && !t.Locked
                 && trial.All(x => TimelineOps.IsFree(t, x.Start, x.Length)))
                     ?? NewTrack(p, TrackKind.Audio, "Voiceover (synced)");
 
@@ -196,10 +196,11 @@ public static class VoiceSync
         return new SyncReport(pieces, destination.Name);
     }
 
-    /// <summary>Where the pieces would land if placed — a dry run on a scratch project.</summary>
-    static List<(double Start, double Length)> Simulate(IReadOnlyList<SpeechItem> items, double maxSpeedUp)
+    /// <summary>Where the pieces would land if placed — a dry run on a scratch project at
+    /// <paramref name="p"/>'s frame rate.</summary>
+    static List<(double Start, double Length)> Simulate(Project p, IReadOnlyList<SpeechItem> items, double maxSpeedUp)
     {
-        Project scratch = new();
+        Project scratch = new() { Fps = p.Fps };
         Track track = new() { Kind = TrackKind.Audio };
         scratch.Tracks.Add(track);
         return [.. Place(scratch, track, items, maxSpeedUp).Select(x => (x.Start, x.End - x.Start))];

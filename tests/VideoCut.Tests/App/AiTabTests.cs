@@ -144,6 +144,11 @@ public class AiTabTests
 
         ai.ClearChatCommand.Execute(null);
         Assert.Empty(ai.Messages);
+
+        // A reply whose confidence is not a number still gives its plan.
+        var lax = AiBackendClient.ParseCommandResult(System.Text.Json.JsonDocument.Parse(
+            """{"actions":[{"type":"add_marker"}],"confidence":"high"}""").RootElement);
+        Assert.Equal((1, 0d), (lax.Actions.Count, lax.Confidence));
     }
 
     [AvaloniaFact]

@@ -45,6 +45,20 @@ public class StorageAndEditingTests
     }
 
     [Fact]
+    public void APieceShorterThanAFrameIsTrimmedOnlyOutwards()
+    {
+        var p = new Project();
+        var text = TimelineOps.AddTextClip(p, 0, "Title", 4);
+        var right = TimelineOps.SplitClip(p, text.Id, 3.98)!;
+
+        TimelineOps.TrimStart(p, right.Id, 3.99);
+        TimelineOps.TrimEnd(p, right.Id, 3.99);
+        Assert.Equal((3.98, 4.0), (Math.Round(right.Start, 6), Math.Round(right.End, 6)));
+        TimelineOps.TrimEnd(p, right.Id, 5);
+        Assert.Equal(5, right.End, 6);
+    }
+
+    [Fact]
     public void RippleDeleteClosesTheGap()
     {
         var p = new Project();
