@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the optional AI backend ("the Docker speech service") that
-002_VideoCutCore/src/Ai/AiBackendClient.cs talks to at AI_BACKEND_URL (default http://localhost:8420).
+VideoCut.Core/src/Ai/AiBackendClient.cs talks to at AI_BACKEND_URL (default http://localhost:8420).
 
 The real service can't be had here, so this serves the same routes with local programs:
   GET  /health               which of the services below can run on this machine
