@@ -21,7 +21,7 @@ public partial class EditorView : UserControl {
 
     public EditorView() {
         InitializeComponent();
-        // Lists whose rows are built in code (the item builders of the EditorView.N pieces).
+        // Lists whose rows are built in code (the item builders of the other parts of this class).
         MediaList.ItemTemplate = new FuncDataTemplate<MediaItemViewModel>((_, _) => BuildMediaItem());
         MarkerList.ItemTemplate = CreateMarkerItemTemplate();
         WordList.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
