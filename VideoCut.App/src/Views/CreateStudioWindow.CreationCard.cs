@@ -12,14 +12,14 @@ namespace VideoCut.App.Views;
 
 public partial class CreateStudioWindow : Window
 {
-    private partial class XamlClosure_2
+    private static class CreationCard
     {
         /// <summary>
         /// Builds one clip card. Its DataContext is expected to be a clip that exposes Thumbnail,
         /// HasThumbnail, IsAudio, IsRunning, IsDone, IsFailed, CanMakeFinal, Status and the label
         /// properties bound below.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static Control Build()
         {
             // The margin is set only on the right and bottom, so neighbouring cards are 10 apart
             // without the gap doubling.

@@ -25,7 +25,7 @@ public partial class CreateStudioWindow : Window
         BrollList.ItemTemplate = new FuncDataTemplate<BrollItem>((_, _) => BuildSelectableBlockCard());
         SceneList.ItemTemplate = new FuncDataTemplate<SceneItem>((_, _) => BuildSceneCard());
         GalleryList.ItemsPanel = new FuncTemplate<Panel?>(BuildRenderSurfaceGrid);
-        GalleryList.ItemTemplate = new FuncDataTemplate<CreationItem>((_, _) => (Control)XamlClosure_2.Build_10(null!));
+        GalleryList.ItemTemplate = new FuncDataTemplate<CreationItem>((_, _) => CreationCard.Build());
 
         // Whole-window drag-drop: accept image files dropped anywhere, append as reference images.
         DragDrop.SetAllowDrop(this, true);

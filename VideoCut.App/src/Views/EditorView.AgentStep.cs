@@ -12,11 +12,11 @@ namespace VideoCut.App.Views;
 public partial class EditorView : UserControl
 {
     /// <summary>One agent step in a chat reply: a status dot, the tool, its arguments and its result.</summary>
-    private Control BuildAgentStep() => (Control)XamlClosure_3.Build_17(null!);
+    private Control BuildAgentStep() => AgentStepRow.Build();
 
-    private partial class XamlClosure_3
+    private static class AgentStepRow
     {
-        public static object Build_17(IServiceProvider serviceProvider)
+        public static Control Build()
         {
             var grid = new Grid();
             // 16 px dot column; the text takes the remaining width.
