@@ -679,8 +679,8 @@ public sealed partial class TimelineControl : Control
         // are not the live positions.
         _groupOrigStarts = _editor.Selection
             .Select(id => _editor.Project.FindClip(id))
-            .Where(x => x.HasValue && !x.Value.Item1.Locked)
-            .ToDictionary(x => x!.Value.Item2.Id, x => x!.Value.Item2.Start);
+            .Where(x => x.HasValue && !x.Value.Track.Locked)
+            .ToDictionary(x => x!.Value.Clip.Id, x => x!.Value.Clip.Start);
         // A gesture is opened only once a drag actually begins.
         _editor.BeginGesture(_mode == Mode.Move ? "Move clip" : "Trim clip");
         e.Pointer.Capture(this);
@@ -958,7 +958,7 @@ public sealed partial class TimelineControl : Control
         double time = _editor.Project.SnapToFrame(XToTime(p.X));
         int row = RowAt(p.Y);
         // Outside any row the track id is null, and AddToTimeline receives that as is.
-        Guid? trackId = row >= 0 ? _editor.Project.Tracks[row].Id : (Guid?)null;
+        Guid? trackId = row >= 0 ? _editor.Project.Tracks[row].Id : null;
 
         // A media-panel drag wins over files. An id that parses but names no media falls through
         // to the file path.

@@ -57,7 +57,7 @@ public partial class EditorView : UserControl
     });
 
     /// <summary>One proposed action of a review-first plan.</summary>
-    private Control BuildAiAction() => (Control)CreateStatusItemTemplate().Build(null)!;
+    private Control BuildAiAction() => CreateStatusItemTemplate().Build(null)!;
 
     /// <summary>Marker row: time button (seek), label box, delete button.</summary>
     private IDataTemplate CreateMarkerItemTemplate() => new FuncDataTemplate<object>((item, scope) =>

@@ -54,7 +54,7 @@ public partial class HelpWindow : Window
             var text = new TextBlock { Text = s.What, FontSize = 12.5, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
             Grid.SetColumn(text, 1);
             row.Children.Add(text);
-            return (Control)row;
+            return row;
         }).ToList();
     }
 
