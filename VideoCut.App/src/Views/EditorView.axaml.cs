@@ -224,7 +224,7 @@ public partial class EditorView : UserControl {
         // another one.
         _mediaPressPoint = null;
         var data = new DataObject();
-        data.Set("videocut-media-id", item.Asset.Id.ToString());
+        data.Set(TimelineControl.MediaDragFormat, item.Asset.Id.ToString());
         await DragDrop.DoDragDrop(e, data, DragDropEffects.Copy);
     }
 
