@@ -11,7 +11,7 @@ namespace VideoCut.App.Views;
 
 public partial class CreateStudioWindow : Window
 {
-    private static WrapPanel BuildRenderSurfaceGrid()
+    private static WrapPanel BuildGalleryPanel()
     {
         var root = new WrapPanel();
         // Template priority lets a local value override this 254-unit card width.

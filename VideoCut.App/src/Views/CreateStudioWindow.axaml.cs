@@ -24,7 +24,7 @@ public partial class CreateStudioWindow : Window
         SpeechVoiceList.ItemTemplate = TextItemTemplate;
         BrollList.ItemTemplate = new FuncDataTemplate<BrollItem>((_, _) => BuildSelectableBlockCard());
         SceneList.ItemTemplate = new FuncDataTemplate<SceneItem>((_, _) => BuildSceneCard());
-        GalleryList.ItemsPanel = new FuncTemplate<Panel?>(BuildRenderSurfaceGrid);
+        GalleryList.ItemsPanel = new FuncTemplate<Panel?>(BuildGalleryPanel);
         GalleryList.ItemTemplate = new FuncDataTemplate<CreationItem>((_, _) => CreationCard.Build());
 
         // Whole-window drag-drop: accept image files dropped anywhere, append as reference images.

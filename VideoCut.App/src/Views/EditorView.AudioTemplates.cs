@@ -117,7 +117,7 @@ public partial class EditorView : UserControl
         return grid;
     }
 
-    private void SaveWindowChat_Click(object? sender, RoutedEventArgs e)
+    private void OnSaveClick(object? sender, RoutedEventArgs e)
     {
         if (ViewModel is not { } vm)
             return;

@@ -75,7 +75,7 @@ public partial class EditorView : UserControl
             return border;
         }
 
-        public static Control BuildStepCard()
+        public static Control BuildClipIdeaCard()
         {
             var border = new Border
             {
@@ -135,7 +135,7 @@ public partial class EditorView : UserControl
             return border;
         }
 
-        public static Control BuildLogLine()
+        public static Control BuildTitleLine()
         {
             // The Auto column keeps the Copy button at its natural width. The text wraps within
             // what is left.

@@ -34,8 +34,8 @@ public partial class EditorView : UserControl {
         }
         QuickGroupList.ItemTemplate = new FuncDataTemplate<QuickGroup>((_, _) => BuildQuickActionGroup());
         ChatList.ItemTemplate = new FuncDataTemplate<ChatItem>((_, _) => BuildChatMessage());
-        ClipIdeaList.ItemTemplate = new FuncDataTemplate<ClipIdeaItem>((_, _) => ItemTemplates.BuildStepCard());
-        TitleList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildLogLine());
+        ClipIdeaList.ItemTemplate = new FuncDataTemplate<ClipIdeaItem>((_, _) => ItemTemplates.BuildClipIdeaCard());
+        TitleList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildTitleLine());
         Timeline.ScrollChanged += SyncScrollBar;
         TimelineScroll.Scroll += (_, _) => {
             if (_syncingScroll) {
