@@ -30,7 +30,7 @@ public partial class EditorView : UserControl
             // A plain Panel stacks all three dots in one cell. If more than one flag is true, the
             // later-added dot draws on top.
             var statusPanel = new Panel();
-            // Top alignment keeps the dot beside the first line when the source text wraps.
+            // Top alignment keeps the dot beside the first line when the title wraps.
             statusPanel.VerticalAlignment = VerticalAlignment.Top;
             statusPanel.Margin = new Thickness(0, 5, 0, 0);
             // Dots are only drawn for tool steps; notes show no status.
@@ -62,24 +62,24 @@ public partial class EditorView : UserControl
             Grid.SetColumn(textPanel, 1);
             grid.Children.Add(textPanel);
 
-            var sourceText = new TextBlock();
-            sourceText.Bind(TextBlock.TextProperty, new Binding("Title"));
-            sourceText.FontSize = 11.5;
-            sourceText.TextWrapping = TextWrapping.Wrap;
-            sourceText.FontWeight = FontWeight.SemiBold;
-            sourceText.Bind(Visual.IsVisibleProperty, new Binding("IsNote") { Converter = BoolConverters.Not });
-            textPanel.Children.Add(sourceText);
+            var titleText = new TextBlock();
+            titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+            titleText.FontSize = 11.5;
+            titleText.TextWrapping = TextWrapping.Wrap;
+            titleText.FontWeight = FontWeight.SemiBold;
+            titleText.Bind(Visual.IsVisibleProperty, new Binding("IsNote") { Converter = BoolConverters.Not });
+            textPanel.Children.Add(titleText);
 
-            var emptySourceText = new TextBlock();
-            emptySourceText.Bind(TextBlock.TextProperty, new Binding("Title"));
-            emptySourceText.FontSize = 11.5;
-            emptySourceText.TextWrapping = TextWrapping.Wrap;
-            emptySourceText.FontStyle = FontStyle.Italic;
-            emptySourceText.Classes.Add("muted");
-            // Binds the same text as sourceText. Exactly one of the two is visible, chosen by
+            var noteText = new TextBlock();
+            noteText.Bind(TextBlock.TextProperty, new Binding("Title"));
+            noteText.FontSize = 11.5;
+            noteText.TextWrapping = TextWrapping.Wrap;
+            noteText.FontStyle = FontStyle.Italic;
+            noteText.Classes.Add("muted");
+            // Binds the same text as titleText. Exactly one of the two is visible, chosen by
             // IsNote.
-            emptySourceText.Bind(Visual.IsVisibleProperty, new Binding("IsNote"));
-            textPanel.Children.Add(emptySourceText);
+            noteText.Bind(Visual.IsVisibleProperty, new Binding("IsNote"));
+            textPanel.Children.Add(noteText);
 
             var captionText = new TextBlock();
             captionText.Bind(TextBlock.TextProperty, new Binding("Detail"));
