@@ -36,7 +36,7 @@ public partial class CreateStudioWindow : Window
             var preview = new Button
             {
                 Padding = new Thickness(0.0),
-                Background = new ImmutableSolidColorBrush(0xFF0B0B0Du),
+                Background = ThumbnailBackground,
                 CornerRadius = new CornerRadius(6.0),
                 Height = 136.0,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
