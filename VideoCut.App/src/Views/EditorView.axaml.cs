@@ -21,7 +21,7 @@ public partial class EditorView : UserControl {
 
     public EditorView() {
         InitializeComponent();
-        // Lists whose rows are built in code (the item builders of the EditorView.N pieces).
+        // Lists whose rows are built in code (the item builders of the other parts of this class).
         MediaList.ItemTemplate = new FuncDataTemplate<MediaItemViewModel>((_, _) => BuildMediaItem());
         MarkerList.ItemTemplate = CreateMarkerItemTemplate();
         WordList.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
@@ -34,8 +34,8 @@ public partial class EditorView : UserControl {
         }
         QuickGroupList.ItemTemplate = new FuncDataTemplate<QuickGroup>((_, _) => BuildQuickActionGroup());
         ChatList.ItemTemplate = new FuncDataTemplate<ChatItem>((_, _) => BuildChatMessage());
-        ClipIdeaList.ItemTemplate = new FuncDataTemplate<ClipIdeaItem>((_, _) => ItemTemplates.BuildStepCard());
-        TitleList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildLogLine());
+        ClipIdeaList.ItemTemplate = new FuncDataTemplate<ClipIdeaItem>((_, _) => ItemTemplates.BuildClipIdeaCard());
+        TitleList.ItemTemplate = new FuncDataTemplate<string>((_, _) => ItemTemplates.BuildTitleLine());
         Timeline.ScrollChanged += SyncScrollBar;
         TimelineScroll.Scroll += (_, _) => {
             if (_syncingScroll) {
@@ -224,7 +224,7 @@ public partial class EditorView : UserControl {
         // another one.
         _mediaPressPoint = null;
         var data = new DataObject();
-        data.Set("videocut-media-id", item.Asset.Id.ToString());
+        data.Set(TimelineControl.MediaDragFormat, item.Asset.Id.ToString());
         await DragDrop.DoDragDrop(e, data, DragDropEffects.Copy);
     }
 

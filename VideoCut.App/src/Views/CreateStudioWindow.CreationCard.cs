@@ -12,14 +12,14 @@ namespace VideoCut.App.Views;
 
 public partial class CreateStudioWindow : Window
 {
-    private partial class XamlClosure_2
+    private static class CreationCard
     {
         /// <summary>
         /// Builds one clip card. Its DataContext is expected to be a clip that exposes Thumbnail,
         /// HasThumbnail, IsAudio, IsRunning, IsDone, IsFailed, CanMakeFinal, Status and the label
         /// properties bound below.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static Control Build()
         {
             // The margin is set only on the right and bottom, so neighbouring cards are 10 apart
             // without the gap doubling.
@@ -36,7 +36,7 @@ public partial class CreateStudioWindow : Window
             var preview = new Button
             {
                 Padding = new Thickness(0.0),
-                Background = new ImmutableSolidColorBrush(0xFF0B0B0Du),
+                Background = ThumbnailBackground,
                 CornerRadius = new CornerRadius(6.0),
                 Height = 136.0,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
