@@ -168,13 +168,13 @@ public partial class AiPanelViewModel : ObservableObject, IDisposable
         var p = _editor.Project;
         // Candidates in order: selected clips, clips under the playhead, then all clips by start
         // time. The first whose media has audio and an existing file wins.
-        foreach (var id in _editor.Selection.Select(p.FindClip).Where(c => c != null).Select(c => c!.Value.Item2)
+        foreach (var clip in _editor.Selection.Select(p.FindClip).Where(c => c != null).Select(c => c!.Value.Item2)
                      .Concat(p.AllClips().Select(x => x.Item2).Where(c => c.Contains(_editor.Playhead)))
                      .Concat(p.AllClips().Select(x => x.Item2).OrderBy(c => c.Start)))
         {
-            var media = p.FindMedia(id.MediaId);
+            var media = p.FindMedia(clip.MediaId);
             if (media != null && media.HasAudio && File.Exists(media.Path))
-                return (id, media);
+                return (clip, media);
         }
         return null;
     }
