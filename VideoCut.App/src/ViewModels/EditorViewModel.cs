@@ -453,9 +453,9 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         // recording edits.
         _syncingSettings = true;
         ProjectName = Project.Name;
-        var ai = Array.FindIndex(AspectPresets.All, a => a.W == Project.Width && a.H == Project.Height);
+        var presetIndex = Array.FindIndex(AspectPresets.All, a => a.W == Project.Width && a.H == Project.Height);
         // A size that matches no preset shows as "Custom", the last entry.
-        AspectIndex = ai >= 0 ? ai : AspectNames.Length - 1;
+        AspectIndex = presetIndex >= 0 ? presetIndex : AspectNames.Length - 1;
         // An unknown frame rate displays as the first option. Because of the guard, this does not
         // change the project.
         FpsIndex = Math.Max(0, Array.IndexOf(FpsOptions, Project.Fps));
@@ -990,8 +990,8 @@ public partial class EditorViewModel : ObservableObject, IDisposable
     /// <summary>Timed lines for subtitles + the short maker: the AI panel's transcript if any, else the text clips of one text track.</summary>
     public List<Core.Ai.TimedLine> TranscriptLines()
     {
-        var selected = Ai.TimelineTranscript();
-        if (selected.Count > 0) return selected;
+        var lines = Ai.TimelineTranscript();
+        if (lines.Count > 0) return lines;
         // Prefer the dedicated caption track, otherwise the first visible text track
         return Project.Tracks.Where(t => t.Kind == TrackKind.Text && !t.Hidden)
             .OrderByDescending(t => t.Name.StartsWith("Captions", StringComparison.OrdinalIgnoreCase))
