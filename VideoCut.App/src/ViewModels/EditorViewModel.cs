@@ -283,9 +283,9 @@ public partial class EditorViewModel : ObservableObject, IDisposable
         {
             clip = preset switch
             {
-                "subtitle" => TimelineOps.AddTextClip(p, Playhead, "Subtitle text", 3),
-                "lower" => TimelineOps.AddTextClip(p, Playhead, "Name Surname\nTitle", 3),
-                _ => TimelineOps.AddTextClip(p, Playhead, "Your title", 3),
+                "subtitle" => TimelineOps.AddTextClip(p, Playhead, "Subtitle text", TimelineOps.DefaultTextDuration),
+                "lower" => TimelineOps.AddTextClip(p, Playhead, "Name Surname\nTitle", TimelineOps.DefaultTextDuration),
+                _ => TimelineOps.AddTextClip(p, Playhead, "Your title", TimelineOps.DefaultTextDuration),
             };
             clip.FontSize = preset switch
             {
@@ -968,7 +968,7 @@ public partial class EditorViewModel : ObservableObject, IDisposable
             var kind = TimelineOps.TrackKindFor(asset.Kind);
             // Images, and media without a duration, default to 5 s. Any length is capped at the
             // asset's duration, so a request for 12 s on an 8 s file gives 8.
-            var length = duration ?? (asset.Kind == MediaKind.Image || asset.Duration <= 0 ? 5 : asset.Duration);
+            var length = duration ?? (asset.Kind == MediaKind.Image || asset.Duration <= 0 ? TimelineOps.DefaultImageDuration : asset.Duration);
             if (asset.Duration > 0) length = Math.Min(length, asset.Duration);
             // A track is reused only if it has the same name and kind, is unlocked, and is free
             // over [at, at + length].
