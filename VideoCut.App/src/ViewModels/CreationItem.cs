@@ -51,7 +51,7 @@ public partial class CreationItem : ObservableObject
     /// <summary>Whether the task ran as a draft — marked on its film ("DRAFT 480p").</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanMakeFinal), nameof(KindText))] private bool _isDraft;
 
-    /// <summary>Why this job failed, when the host reported it. Empty otherwise.</summary>
+    /// <summary>The settings line the card shows after the date, e.g. "5s · 720p · 16:9 · sound".</summary>
     public string Details { get; init; } = "";
 
     /// <summary>When the item was created.</summary>

@@ -37,7 +37,7 @@ public partial class StudioViewModel : AiToolViewModel
         OnPropertyChanged(nameof(CanGenerateVideo));
     }
 
-    // ----- agent generation API (see AiAgent) -----------------------------------
+    // ----- agent generation API (see EditorAgentHost) -----------------------------------
 
     /// <summary>Generate a video on the agent's behalf (must already be confirmed): a project
     /// video clip at <paramref name="start"/> on <paramref name="track"/>. With
