@@ -144,7 +144,7 @@ public sealed class QuataRelClient : IDisposable
         // is sent.
         if (HasKey)
             _http.DefaultRequestHeaders.Authorization = new("Bearer", apiKey.Trim());
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("VideoCut-Desktop/0.16");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.UserAgent);
     }
 
     private string Url(string path) => BaseUrl + "/" + path.TrimStart('/');
