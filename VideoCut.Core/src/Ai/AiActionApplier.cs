@@ -124,9 +124,9 @@ public static class AiActionApplier
         {
             // Selected ids no longer in the project are dropped. If none remain, the result is
             // empty and the playhead is not tried.
-            return selected.Select(s => p.FindClip(s)).Where(x => x is not null).Select(x => x!.Value.Item2).ToList();
+            return selected.Select(s => p.FindClip(s)).Where(x => x is not null).Select(x => x!.Value.Clip).ToList();
         }
-        return p.AllClips().Where(x => x.Item2.Contains(playhead)).Select(x => x.Item2).ToList();
+        return p.AllClips().Where(x => x.Clip.Contains(playhead)).Select(x => x.Clip).ToList();
     }
 
     private static bool ApplyOne(Project p, AiAction a, double playhead, IReadOnlyCollection<Guid> selected)

@@ -232,7 +232,7 @@ public static class RenderGraphBuilder
 
         // Cut points: zero and the end plus every caption and animation edge.
         var cuts = clips.SelectMany(c => new[] { c.Start, c.End, Effects.VisibleEnd(track, c) })
-            .Concat(windows.SelectMany(w => new[] { w.Item1, w.Item2 }))
+            .Concat(windows.SelectMany(w => new[] { w.Begin, w.End }))
             .Concat(new[] { 0, end })
             .Where(x => x >= 0 && x <= end)
             .Select(x => Math.Round(x, 6)).Distinct().OrderBy(x => x).ToList();
@@ -251,7 +251,7 @@ public static class RenderGraphBuilder
 
             // Inside an animation: split at frame ticks so every caption is baked at the state
             // of that frame. Static segments are rendered once.
-            if (windows.Any(w => mid > w.Item1 && mid < w.Item2))
+            if (windows.Any(w => mid > w.Begin && mid < w.End))
             {
                 for (double t = a; t < b - 1e-6;)
                 {

@@ -64,7 +64,7 @@ public static class Dubbing
             {
                 var scenes = new List<double>();
                 // ToList takes a snapshot before the awaits inside the loop.
-                foreach (var (_, c) in p.AllClips().Where(x => x.Item1.Kind == TrackKind.Video && !x.Item1.Hidden).ToList())
+                foreach (var (_, c) in p.AllClips().Where(x => x.Track.Kind == TrackKind.Video && !x.Track.Hidden).ToList())
                 {
                     var asset = p.FindMedia(c.MediaId);
                     if (asset == null || asset.Kind != MediaKind.Video || !File.Exists(asset.Path)) continue;
@@ -79,7 +79,7 @@ public static class Dubbing
             case "captions":
             default:
             {
-                var vo = p.FindClip(voClipId)?.Item2;
+                var vo = p.FindClip(voClipId)?.Clip;
                 var texts = p.Tracks.Where(t => t.Kind == TrackKind.Text && !t.Hidden)
                     .OrderByDescending(t => t.Name.StartsWith("Captions", StringComparison.OrdinalIgnoreCase))
                     .FirstOrDefault(t => t.Clips.Count > 0)?.Clips;
@@ -100,7 +100,7 @@ public static class Dubbing
     {
         var p = host.Project;
         if (p.FindClip(voClipId) is not { } found) throw new InvalidOperationException("Pick an audio clip with the voiceover.");
-        var vo = found.Item2;
+        var vo = found.Clip;
         var src = p.FindMedia(vo.MediaId);
         if (src is not { HasAudio: true }) throw new InvalidOperationException("Pick an audio clip with the voiceover.");
         var words = await host.SourceWordsAsync(src.Id, true, ct)
@@ -136,12 +136,12 @@ public static class Dubbing
         // Before any dub track exists, muted clips are skipped. After one exists, they still
         // count, so a re-run after a "Mute" dub finds the same source clips. Any track whose name
         // starts with "Dub" is excluded, which is broader than DubPrefix.
-        var sources = p.AllClips().Where(x => x.Item1.Kind != TrackKind.Text && !x.Item1.Muted
-                && (dubbedBefore || !x.Item2.Muted)
-                && (o.SourceClipIds == null || o.SourceClipIds.Contains(x.Item2.Id))
-                && p.FindMedia(x.Item2.MediaId) is { HasAudio: true }
-                && !x.Item1.Name.StartsWith("Dub", StringComparison.OrdinalIgnoreCase) && x.Item1.Name != "Narration")
-            .Select(x => x.Item2).ToList();
+        var sources = p.AllClips().Where(x => x.Track.Kind != TrackKind.Text && !x.Track.Muted
+                && (dubbedBefore || !x.Clip.Muted)
+                && (o.SourceClipIds == null || o.SourceClipIds.Contains(x.Clip.Id))
+                && p.FindMedia(x.Clip.MediaId) is { HasAudio: true }
+                && !x.Track.Name.StartsWith("Dub", StringComparison.OrdinalIgnoreCase) && x.Track.Name != "Narration")
+            .Select(x => x.Clip).ToList();
         var lines = new List<SpeechSegment>();
         var sourceName = "transcript";
         // Distinct makes media shared by several clips get transcribed only once.
@@ -223,7 +223,7 @@ public static class Dubbing
                     // Sources were gathered from the project before this edit, so each one is
                     // looked up again by id and skipped if it is gone.
                     if (proj.FindClip(c.Id) is not { } found) continue;
-                    var cc = found.Item2;
+                    var cc = found.Clip;
                     switch (o.Original)
                     {
                         // Ducking replaces the clip's whole volume keyframe list. Options other

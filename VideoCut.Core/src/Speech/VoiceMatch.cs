@@ -250,7 +250,7 @@ public static class VoiceMatch
                 var (origStart, cs, ce, corrText, origText) = spans[k];
                 Muted(origStart);
                 maxNat = Math.Max(maxNat, cursor - origStart);
-                double avail = (k == spans.Count - 1 ? length : spans[k + 1].Item1) - cursor;
+                double avail = (k == spans.Count - 1 ? length : spans[k + 1].OrigStart) - cursor;
                 // The stretch is sped up only by what the room before the next original start
                 // needs, e.g. 3.0 s of speech in 2.5 s gives 1.2; with limit 1.1 it lasts 2.73 s
                 // and the next one starts 0.23 s late. The 0.05 floor keeps the division finite
@@ -322,7 +322,7 @@ public static class VoiceMatch
 
         Clip? MatchingClip(Guid media, Guid? wanted)
         {
-            var clips = db.AllClips().Select(x => x.Item2).Where(c => c.MediaId == media).OrderBy(c => c.Start).ToList();
+            var clips = db.AllClips().Select(x => x.Clip).Where(c => c.MediaId == media).OrderBy(c => c.Start).ToList();
             // The requested clip when it uses this media, otherwise the earliest one; null when
             // the media is not on the timeline.
             return clips.FirstOrDefault(c => c.Id == wanted) ?? clips.FirstOrDefault();
@@ -331,7 +331,7 @@ public static class VoiceMatch
         var correctedGuess = MatchingClip(correctedMedia.Id, correctedClipId);
         // Clips of the original media other than the matched one, which this match leaves
         // unchanged.
-        int otherParts = db.AllClips().Count(x => x.Item2.MediaId == originalMedia.Id) - (originalGuess != null ? 1 : 0);
+        int otherParts = db.AllClips().Count(x => x.Clip.MediaId == originalMedia.Id) - (originalGuess != null ? 1 : 0);
 
         progress?.Report($"Transcribing {originalMedia.Name}…");
         var oWords = await host.SourceWordsAsync(originalMedia.Id, true, ct) ?? throw new InvalidOperationException(NeedsSpeech);
@@ -360,10 +360,10 @@ public static class VoiceMatch
             var imported = await host.ImportAsync(outPath, ct);
             host.Edit("Match voiceover", proj =>
             {
-                var original = originalGuess is null ? null : proj.FindClip(originalGuess.Id)?.Item2;
+                var original = originalGuess is null ? null : proj.FindClip(originalGuess.Id)?.Clip;
                 if (original != null) original.Muted = true;
                 // Every clip of the corrected media is muted, not only the chosen one.
-                foreach (var (_, other) in proj.AllClips().Where(x => x.Item2.MediaId == correctedMedia.Id)) other.Muted = true;
+                foreach (var (_, other) in proj.AllClips().Where(x => x.Clip.MediaId == correctedMedia.Id)) other.Muted = true;
                 double start = original?.Start ?? 0;
                 // The clip never runs past the original length; a zero imported duration falls
                 // back to the plan's.

@@ -190,8 +190,8 @@ public static class VoiceSync
         foreach (PlacedPiece piece in pieces)
             if (p.FindClip(piece.ClipId) is { } found)
             {
-                found.Item2.Volume = volume;
-                found.Item2.Muted = wasMuted;
+                found.Clip.Volume = volume;
+                found.Clip.Muted = wasMuted;
             }
         return new SyncReport(pieces, destination.Name);
     }
@@ -221,8 +221,8 @@ public static class VoiceSync
     public static List<SpeechSegment> TimelineSentences(Project p, Guid mediaId, IReadOnlyList<TimedWord> sourceWords)
     {
         List<Clip> clips = [.. p.AllClips()
-            .Where(x => x.Item2.MediaId == mediaId && !x.Item1.Muted && !x.Item2.Muted)
-            .Select(x => x.Item2)];
+            .Where(x => x.Clip.MediaId == mediaId && !x.Track.Muted && !x.Clip.Muted)
+            .Select(x => x.Clip)];
         List<SpeechSegment> lines = [];
         foreach (SpeechSegment span in Sentences(sourceWords))
             foreach (Clip clip in clips)
