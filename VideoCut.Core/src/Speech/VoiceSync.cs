@@ -156,16 +156,16 @@ public static class VoiceSync
         List<SpeechItem> items = [];
         for (int i = 0; i < uncovered.Count; i++)
         {
-            SpeechSegment logo = uncovered[i];
+            SpeechSegment sentence = uncovered[i];
             // Budgets meet at the midpoint between neighbouring sentences, so widened windows
             // never overlap.
-            double budgetStart = i == 0 ? srcStart : (uncovered[i - 1].End + logo.Start) / 2;
-            double budgetEnd = i == uncovered.Count - 1 ? srcEnd : (logo.End + uncovered[i + 1].Start) / 2;
-            double windowStart = Math.Max(budgetStart, logo.Start - lead), windowEnd = Math.Min(budgetEnd, logo.End + tail);
+            double budgetStart = i == 0 ? srcStart : (uncovered[i - 1].End + sentence.Start) / 2;
+            double budgetEnd = i == uncovered.Count - 1 ? srcEnd : (sentence.End + uncovered[i + 1].Start) / 2;
+            double windowStart = Math.Max(budgetStart, sentence.Start - lead), windowEnd = Math.Min(budgetEnd, sentence.End + tail);
             double target = i < targets.Count ? targets[i]
                 : items.Count > 0 ? items[^1].Target + (windowStart - items[^1].InPoint)
                 : clip.Start;
-            items.Add(new SpeechItem(media, windowStart, windowEnd - windowStart, target, logo.Text));
+            items.Add(new SpeechItem(media, windowStart, windowEnd - windowStart, target, sentence.Text));
         }
 
         // Take the clip out first so the pieces never collide with it.
