@@ -75,23 +75,23 @@ public static class ColorMatch
             // the reverse of the first three bytes.
             for (var i = 0; i + 3 < px.Length; i += 4)
             {
-                var r = px[i];
+                var b = px[i];
                 var g = px[i + 1];
-                var b = px[i + 2];
+                var r = px[i + 2];
 
                 // An identity grade is treated as ungraded, which skips the per-pixel Apply call.
                 if (grade is { IsIdentity: false } g0)
                 {
-                    var (gr, gg, gb) = ColorGrade.Apply(g0, b, g, r);
+                    var (gr, gg, gb) = ColorGrade.Apply(g0, r, g, b);
                     values[0].Add(gr / 255.0);
                     values[1].Add(gg / 255.0);
                     values[2].Add(gb / 255.0);
                 }
                 else
                 {
-                    values[0].Add(b / 255.0);
+                    values[0].Add(r / 255.0);
                     values[1].Add(g / 255.0);
-                    values[2].Add(r / 255.0);
+                    values[2].Add(b / 255.0);
                 }
             }
         }
