@@ -33,14 +33,14 @@ public static class FFmpegInstaller
         try
         {
             using var doc = JsonDocument.Parse(await http.GetStringAsync(ReleaseApi, ct));
-            var assets = doc.RootElement.GetProperty("assets").EnumerateArray()
+            var newest = doc.RootElement.GetProperty("assets").EnumerateArray()
                 .Select(a => (Name: a.GetProperty("name").GetString() ?? "",
                               Url: a.GetProperty("browser_download_url").GetString() ?? ""))
                 .Select(a => (a.Name, a.Url, V: StableVersion(a.Name)))
                 .Where(a => a.V is not null)
                 .OrderByDescending(a => a.V)
                 .FirstOrDefault();
-            return assets.Url is { Length: > 0 } ? assets.Url : Fallback;
+            return newest.Url is { Length: > 0 } ? newest.Url : Fallback;
         }
         catch
         {
