@@ -50,9 +50,8 @@ public static class TimelineOps
         var clips = track.Clips.Where(c => c.Id != ignore).OrderBy(c => c.Start).ToList();
         var candidates = new List<double> { 0 };
         foreach (var c in clips) { candidates.Add(c.End); candidates.Add(c.Start - duration); }
-        var best = candidates.Where(s => s >= 0 && IsFree(track, s, duration, ignore))
+        return candidates.Where(s => s >= 0 && IsFree(track, s, duration, ignore))
                              .OrderBy(s => Math.Abs(s - desired)).DefaultIfEmpty(clips.Count == 0 ? 0 : clips.Max(c => c.End)).First();
-        return best;
     }
 
     /// Adds a media asset as a clip at time <paramref name="start"/>, on the requested track (if it fits) or a

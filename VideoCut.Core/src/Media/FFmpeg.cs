@@ -121,11 +121,9 @@ public static class FFmpeg
         Directory.CreateDirectory(scratchDir);
         var file = Path.Combine(scratchDir, $"graph-{Guid.NewGuid():N}.txt");
         File.WriteAllText(file, graph);
-        var script = MajorVersion is >= 7
+        return MajorVersion is >= 7
             ? new List<string> { "-/filter_complex", file } // 7.0+: option value read from a file
             : new List<string> { "-filter_complex_script", file }; // older versions: script flag
-
-        return script;
     }
 
     // ---------- process execution ----------
