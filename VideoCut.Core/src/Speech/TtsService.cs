@@ -55,10 +55,10 @@ public sealed class TtsService
             // Piper voices count only once installed and backend voices only while that engine is
             // available. Flite voices are always listed.
             var piper = Piper.Available
-                ? (IEnumerable<VoiceInfo>)Piper.Voices.Where(v => v.Installed)
+                ? Piper.Voices.Where(v => v.Installed)
                 : Enumerable.Empty<VoiceInfo>();
             var backend = Backend.Available
-                ? (IEnumerable<VoiceInfo>)Backend.Voices : Enumerable.Empty<VoiceInfo>();
+                ? Backend.Voices : Enumerable.Empty<VoiceInfo>();
             return piper.Concat(backend).Concat(Flite.Voices).ToList();
         }
     }
