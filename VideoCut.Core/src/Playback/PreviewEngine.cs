@@ -16,8 +16,8 @@ public sealed class PreviewEngine : IDisposable
     private const int MaxPreviewH = 720;
 
     private Project _project = new();
-    public int Width { get; private set; } = 1280;
-    public int Height { get; private set; } = 720;
+    public int Width { get; private set; } = MaxPreviewW;
+    public int Height { get; private set; } = MaxPreviewH;
     /// <summary>
     /// For example, a 1920-wide project previewed at 1280 gives 0.667.
     /// </summary>
