@@ -255,16 +255,16 @@ public static class VoiceMatch
                 // needs, e.g. 3.0 s of speech in 2.5 s gives 1.2; with limit 1.1 it lasts 2.73 s
                 // and the next one starts 0.23 s late. The 0.05 floor keeps the division finite
                 // when there is no room left.
-                double nat = ce - cs, tempo = Math.Clamp(nat / Math.Max(0.05, avail), 1, limit);
+                double nat = ce - cs, tempo = Math.Clamp(nat / Math.Max(0.05, avail), MinTempo, limit);
                 pieces.Add(new MatchPiece(true, cs, ce, cursor, nat / tempo, origStart, tempo, corrText, origText));
                 cursor += nat / tempo;
             }
             Muted(length);
             return (pieces, cursor, maxNat);
         }
-        var (pieces, total, maxNat) = Lay(1);
+        var (pieces, total, maxNat) = Lay(MinTempo);
         // The limit is raised in steps of 0.05 while a stretch starts more than MaxLate late or the whole runs past the original length.
-        for (double lim = 1.05; (maxNat > MaxLate || total > length + 0.02) && lim <= 2.0 + 1e-9; (pieces, total, maxNat) = Lay(Math.Min(lim, MaxTempo)), lim += 0.05) { }
+        for (double lim = 1.05; (maxNat > MaxLate || total > length + 0.02) && lim <= MaxTempo + 1e-9; (pieces, total, maxNat) = Lay(Math.Min(lim, MaxTempo)), lim += 0.05) { }
         // Share of words matched, from 0 to 1, measured against the longer transcript.
         double coverage = (double)pairs.Count / Math.Max(o.Count, c.Count);
         return new MatchPlan(pieces, total, length, mSent.Count, kept, coverage);
