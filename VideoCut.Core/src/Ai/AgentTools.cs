@@ -370,7 +370,7 @@ public static class AgentTools
                     // The text clip is created inside the edit, so it and its styling form one
                     // edit.
                     clip = TimelineOps.AddTextClip(p, Need(a, "start"), Str(a, "text") ?? "Text",
-                        Num(a, "duration") ?? 3);
+                        Num(a, "duration") ?? TimelineOps.DefaultTextDuration);
                     var style = Str(a, "style") ?? "title";
                     // Default size follows canvas height: on 1080 rows, a title is 108 and other
                     // styles are 49.

@@ -145,7 +145,7 @@ public static class AiActionApplier
                 {
                     // Defaults: start at the playhead, 3 seconds long, text "Text".
                     var clip = TimelineOps.AddTextClip(p, Num(a, "start") ?? playhead,
-                        Str(a, "text") ?? "Text", Num(a, "duration") ?? 3);
+                        Str(a, "text") ?? "Text", Num(a, "duration") ?? TimelineOps.DefaultTextDuration);
                     // Only what the AI gave; the rest stays at the clip's own defaults.
                     if (Num(a, "fontSize") is double fs) clip.FontSize = fs;
                     if (Str(a, "color") is string col) clip.Color = col;
