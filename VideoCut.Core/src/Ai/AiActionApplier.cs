@@ -124,9 +124,9 @@ public static class AiActionApplier
         {
             // Selected ids no longer in the project are dropped. If none remain, the result is
             // empty and the playhead is not tried.
-            return selected.Select(s => p.FindClip(s)).Where(x => x is not null).Select(x => x!.Value.Item2).ToList();
+            return selected.Select(s => p.FindClip(s)).Where(x => x is not null).Select(x => x!.Value.Clip).ToList();
         }
-        return p.AllClips().Where(x => x.Item2.Contains(playhead)).Select(x => x.Item2).ToList();
+        return p.AllClips().Where(x => x.Clip.Contains(playhead)).Select(x => x.Clip).ToList();
     }
 
     private static bool ApplyOne(Project p, AiAction a, double playhead, IReadOnlyCollection<Guid> selected)
@@ -145,7 +145,7 @@ public static class AiActionApplier
                 {
                     // Defaults: start at the playhead, 3 seconds long, text "Text".
                     var clip = TimelineOps.AddTextClip(p, Num(a, "start") ?? playhead,
-                        Str(a, "text") ?? "Text", Num(a, "duration") ?? 3);
+                        Str(a, "text") ?? "Text", Num(a, "duration") ?? TimelineOps.DefaultTextDuration);
                     // Only what the AI gave; the rest stays at the clip's own defaults.
                     if (Num(a, "fontSize") is double fs) clip.FontSize = fs;
                     if (Str(a, "color") is string col) clip.Color = col;
